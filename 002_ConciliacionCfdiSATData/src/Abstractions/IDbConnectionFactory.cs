@@ -1,0 +1,9 @@
+using System.Data.Common;
+
+namespace ConciliacionCfdiSAT.Data.Abstractions
+{
+    public interface IDbConnectionFactory
+    {
+        DbConnection CreateConnection();
+    }
+}

@@ -1,0 +1,17 @@
+using ConciliacionCfdiSAT.Domain.Enums;
+
+namespace ConciliacionCfdiSAT.Domain.Dtos;
+
+public sealed class CredencialSatDto
+{
+    public long Id { get; set; }
+    public long EmpresaFiscalId { get; set; }
+    public SatAccessMethod TipoAcceso { get; set; } = SatAccessMethod.EFirma;
+    public string RfcAcceso { get; set; } = string.Empty;
+    public string RutaCer { get; set; } = string.Empty;
+    public string RutaKey { get; set; } = string.Empty;
+    public DateTime? VigenciaDesde { get; set; }
+    public DateTime? VigenciaHasta { get; set; }
+    public bool ValidadoLocalmente { get; set; }
+    public bool Activa { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace ConciliacionCfdiSAT.Domain.Enums;
+
+public enum SatRequestType { Metadata = 1, Xml = 2 }

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ConciliacionCfdiSAT.UI.Views;
+
+public partial class DashboardWorkspaceView : UserControl
+{
+    public DashboardWorkspaceView()
+    {
+        InitializeComponent();
+    }
+}

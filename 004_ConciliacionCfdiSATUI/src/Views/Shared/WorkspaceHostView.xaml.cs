@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ConciliacionCfdiSAT.UI.Views.Shared;
+
+public partial class WorkspaceHostView : UserControl
+{
+    public WorkspaceHostView()
+    {
+        InitializeComponent();
+    }
+}
