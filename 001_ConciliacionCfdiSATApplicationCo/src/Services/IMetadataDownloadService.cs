@@ -30,5 +30,5 @@ public interface IMetadataDownloadService
         CfdiSourceType tipoConsulta,
         string rfcFiltro,
         CancellationToken cancellationToken = default,
-        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Recibidos);
+        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Cfdi);
 }

@@ -17,5 +17,5 @@ public interface IXmlDownloadService
         DateTime fechaFinal,
         Domain.Enums.CfdiSourceType tipoConsulta,
         CancellationToken cancellationToken = default,
-        Domain.Enums.CfdiDocumentType tipoDocumento = Domain.Enums.CfdiDocumentType.Recibidos);
+        Domain.Enums.CfdiDocumentType tipoDocumento = Domain.Enums.CfdiDocumentType.Cfdi);
 }

@@ -60,7 +60,7 @@ public sealed class CfdiConceptoRepository(IDbConnectionFactory dbConnectionFact
             ORDER BY Total DESC, AgrupadorCodigo;
             """;
 
-        return (await connection.QueryAsync<ExpenseProductGroupDto>(new CommandDefinition(sql, new { EmpresaFiscalId = empresaFiscalId, Ejercicio = ejercicio, Mes = mes, TipoConsulta = (int)CfdiSourceType.PorTipoRfc }, cancellationToken: cancellationToken))).ToArray();
+        return (await connection.QueryAsync<ExpenseProductGroupDto>(new CommandDefinition(sql, new { EmpresaFiscalId = empresaFiscalId, Ejercicio = ejercicio, Mes = mes, TipoConsulta = (int)CfdiSourceType.Recibido }, cancellationToken: cancellationToken))).ToArray();
     }
 
     public async Task<IReadOnlyCollection<ExpenseProductGroupDetailDto>> GetExpenseGroupDetailsByPeriodAsync(long empresaFiscalId, int ejercicio, int mes, string agrupadorCodigo, CancellationToken cancellationToken = default)
@@ -95,6 +95,6 @@ public sealed class CfdiConceptoRepository(IDbConnectionFactory dbConnectionFact
             ORDER BY m.FechaEmision DESC, c.Descripcion;
             """;
 
-        return (await connection.QueryAsync<ExpenseProductGroupDetailDto>(new CommandDefinition(sql, new { EmpresaFiscalId = empresaFiscalId, Ejercicio = ejercicio, Mes = mes, TipoConsulta = (int)CfdiSourceType.PorTipoRfc, AgrupadorCodigo = string.IsNullOrWhiteSpace(agrupadorCodigo) ? "SIN-CLAVE" : agrupadorCodigo.Trim().ToUpperInvariant() }, cancellationToken: cancellationToken))).ToArray();
+        return (await connection.QueryAsync<ExpenseProductGroupDetailDto>(new CommandDefinition(sql, new { EmpresaFiscalId = empresaFiscalId, Ejercicio = ejercicio, Mes = mes, TipoConsulta = (int)CfdiSourceType.Recibido, AgrupadorCodigo = string.IsNullOrWhiteSpace(agrupadorCodigo) ? "SIN-CLAVE" : agrupadorCodigo.Trim().ToUpperInvariant() }, cancellationToken: cancellationToken))).ToArray();
     }
 }

@@ -104,7 +104,7 @@ VALUES (@EmpresaFiscalId, @UUID, @TipoConsulta, @TipoDocumento, @RFCEmisor, @Nom
         string uuid,
         CfdiSourceType tipoConsulta,
         CancellationToken cancellationToken = default,
-        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Ingreso)
+        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Cfdi)
     {
         var connection = await OpenConnectionAsync(cancellationToken);
         try
@@ -130,7 +130,7 @@ LIMIT 1;";
         IEnumerable<string> uuids,
         CfdiSourceType tipoConsulta,
         CancellationToken cancellationToken = default,
-        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Ingreso)
+        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Cfdi)
     {
         var normalizedUuids = uuids
             .Where(uuid => !string.IsNullOrWhiteSpace(uuid))
@@ -168,7 +168,7 @@ WHERE m.EmpresaFiscalId = @EmpresaFiscalId
         int mes,
         CfdiSourceType tipoConsulta,
         CancellationToken cancellationToken = default,
-        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Ingreso)
+        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Cfdi)
     {
         var connection = await OpenConnectionAsync(cancellationToken);
         try
@@ -199,7 +199,7 @@ ORDER BY m.FechaEmision DESC;";
         CfdiSourceType tipoConsulta,
         string? rfcFiltro,
         CancellationToken cancellationToken = default,
-        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Ingreso)
+        CfdiDocumentType? tipoDocumento = CfdiDocumentType.Cfdi)
     {
         var connection = await OpenConnectionAsync(cancellationToken);
         try

@@ -81,7 +81,7 @@ public sealed class XmlProcessingService : IXmlProcessingService
                 await _cfdiXmlRepository.UpdateAsync(item, cancellationToken);
                 await _errorSistemaRepository.CreateAsync(new ErrorSistema
                 {
-                    Modulo = SystemModuleType.MotorArchivosCfdi,
+                    Modulo = SystemModuleType.ProcesamientoXml,
                     Proceso = "Procesar XML CFDI",
                     Mensaje = ex.Message,
                     Detalle = item.RutaXml,
@@ -94,10 +94,10 @@ public sealed class XmlProcessingService : IXmlProcessingService
         }
 
         var finishedAt = DateTime.Now;
-        var resultType = failed == 0 ? ProcessResultType.Exitoso : processed > 0 ? ProcessResultType.ExitosoConObservaciones : ProcessResultType.Error;
+        var resultType = failed == 0 ? ProcessResultType.Exitoso : processed > 0 ? ProcessResultType.ConAdvertencias : ProcessResultType.Error;
         var message = $"Pendientes: {pending.Count}. Procesados: {processed}. Con error: {failed}.";
         progress?.Report("Finalizando y guardando bitacora de procesamiento...");
-        await _processLogService.RegisterAsync(SystemModuleType.MotorArchivosCfdi, "Procesamiento XML CFDI", resultType, message, startedAt, finishedAt, usuario, cancellationToken);
+        await _processLogService.RegisterAsync(SystemModuleType.ProcesamientoXml, "Procesamiento XML CFDI", resultType, message, startedAt, finishedAt, usuario, cancellationToken);
 
         return new XmlProcessingResultDto
         {

@@ -1,8 +1,7 @@
 using System.IO;
 using System.Text.Json;
-using ConciliacionCfdiSAT.UI.Configuration;
 
-namespace ConciliacionCfdiSAT.UI.Infrastructure;
+namespace ConciliacionCfdiSAT.Application.Configuration;
 
 public sealed class ConfigurationFileHelper
 {

@@ -1,0 +1,5 @@
+namespace ConciliacionCfdiSAT.Domain.Dtos;
+
+public sealed class SatCiecMetadataQueryResultDto
+{
+}
