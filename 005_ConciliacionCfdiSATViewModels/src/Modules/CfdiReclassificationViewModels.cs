@@ -92,8 +92,8 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
         SourceOptions =
         [
             new ReclassificationSourceOptionViewModel(null, "Todos"),
-            new ReclassificationSourceOptionViewModel(CfdiSourceType.Emitted, "Emitidos"),
-            new ReclassificationSourceOptionViewModel(CfdiSourceType.Received, "Recibidos")
+            new ReclassificationSourceOptionViewModel(CfdiSourceType.Emitido, "Emitidos"),
+            new ReclassificationSourceOptionViewModel(CfdiSourceType.Recibido, "Recibidos")
         ];
 
         _selectedSource = SourceOptions[0];

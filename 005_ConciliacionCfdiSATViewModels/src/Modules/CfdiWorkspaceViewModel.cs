@@ -16,12 +16,12 @@ public sealed class CfdiWorkspaceViewModel : WorkspaceModuleViewModelBase
                 "Operacion",
                 "Metadata, XML, procesamiento y conciliacion en una sola pantalla.",
                 operationsModule),
-            isActiveByDefault: true);
+            select: true);
         RegisterTab(new WorkspaceTabItemViewModel(
                 "Reclasificacion",
                 "Periodo contable aplicado por CFDI.",
                 reclassificationModule),
-            isActiveByDefault: false);
+            select: false);
 
         SummaryLines.Add("La operacion CFDI diaria ahora vive en una sola pantalla de trabajo.");
         SummaryLines.Add("Reclasificacion permanece aparte para no mezclar ajustes contables con la operacion SAT.");

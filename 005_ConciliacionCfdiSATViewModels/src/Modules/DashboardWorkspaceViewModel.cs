@@ -14,7 +14,7 @@ public sealed class DashboardWorkspaceViewModel : WorkspaceModuleViewModelBase
         AnalyticsModule = analyticsModule;
         TaxesModule = taxesModule;
 
-        RegisterTab(new WorkspaceTabItemViewModel("Resumen", "Indicadores operativos y totales del periodo.", summaryModule), isDefault: true);
+        RegisterTab(new WorkspaceTabItemViewModel("Resumen", "Indicadores operativos y totales del periodo.", summaryModule), select: true);
         RegisterTab(new WorkspaceTabItemViewModel("Graficos", "Analisis visual y comparativos por periodo.", analyticsModule));
         RegisterTab(new WorkspaceTabItemViewModel("Impuestos", "Simulador interactivo y calculo de impuestos.", taxesModule));
 

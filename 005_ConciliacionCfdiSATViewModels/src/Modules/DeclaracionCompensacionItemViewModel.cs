@@ -14,9 +14,9 @@ public sealed class DeclaracionCompensacionItemViewModel
         Impuesto = dto.Impuesto;
         ImpuestoLabel = dto.Impuesto switch
         {
-            DeclaracionImpuestoType.ISR => "ISR",
-            DeclaracionImpuestoType.IVA => "IVA",
-            DeclaracionImpuestoType.IEPS => "IEPS",
+            DeclaracionImpuestoType.Isr => "ISR",
+            DeclaracionImpuestoType.Iva => "IVA",
+            DeclaracionImpuestoType.Ieps => "IEPS",
             _ => dto.Impuesto.ToString()
         };
         FolioOrigen = dto.FolioOrigen;

@@ -47,8 +47,8 @@ public sealed class MetadataDownloadModuleViewModel : ModuleViewModelBase
 
         SourceOptions =
         [
-            new MetadataSourceOptionViewModel(CfdiSourceType.Emitidos, "Emitidos"),
-            new MetadataSourceOptionViewModel(CfdiSourceType.Recibidos, "Recibidos")
+            new MetadataSourceOptionViewModel(CfdiSourceType.Emitido, "Emitidos"),
+            new MetadataSourceOptionViewModel(CfdiSourceType.Recibido, "Recibidos")
         ];
 
         _selectedSource = SourceOptions[0];
@@ -378,7 +378,7 @@ public sealed class MetadataItemViewModel
     public MetadataItemViewModel(SatMetadataRecordDto dto)
     {
         UUID = dto.UUID;
-        TipoDocumento = dto.TipoDocumento == CfdiDocumentType.RetencionPago ? "Retencion" : "CFDI";
+        TipoDocumento = dto.TipoDocumento == CfdiDocumentType.Retencion ? "Retencion" : "CFDI";
         RFCEmisor = dto.RFCEmisor;
         NombreEmisor = dto.NombreEmisor ?? string.Empty;
         RFCReceptor = dto.RFCReceptor;

@@ -67,8 +67,8 @@ public sealed class RetentionModuleViewModel : ModuleViewModelBase
 
         SourceOptions = new ObservableCollection<MetadataSourceOptionViewModel>
         {
-            new(CfdiSourceType.Emitidos, "Emitidos"),
-            new(CfdiSourceType.Recibidos, "Recibidos")
+            new(CfdiSourceType.Emitido, "Emitidos"),
+            new(CfdiSourceType.Recibido, "Recibidos")
         };
 
         _selectedSource = SourceOptions[1];
@@ -648,7 +648,7 @@ public sealed class RetentionModuleViewModel : ModuleViewModelBase
             return "Descarga XML de retenciones completada correctamente.";
         }
 
-        if (result.EstatusSolicitud is SatRequestStatus.Tramitada or SatRequestStatus.Pendiente)
+        if (result.EstatusSolicitud is SatRequestStatus.Aceptada or SatRequestStatus.EnProceso)
         {
             return "La solicitud XML de retenciones se envio correctamente. SAT aun no devuelve paquetes para ese rango.";
         }

@@ -194,7 +194,7 @@ public sealed class SatCredentialsModuleViewModel : ModuleViewModelBase
             var dto = new CredencialSatDto
             {
                 EmpresaFiscalId = _sessionState.EmpresaFiscalId,
-                TipoAcceso = SatAccessMethod.Efirma,
+                TipoAcceso = SatAccessMethod.EFirma,
                 RfcAcceso = string.IsNullOrWhiteSpace(RfcAcceso) ? _sessionState.Rfc : RfcAcceso.Trim().ToUpperInvariant(),
                 RutaCer = RutaCer.Trim(),
                 RutaKey = RutaKey.Trim(),

@@ -53,8 +53,8 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
 
         SourceOptions = new ObservableCollection<MetadataSourceOptionViewModel>
         {
-            new(CfdiSourceType.Emitidos, "Emitidos"),
-            new(CfdiSourceType.Recibidos, "Recibidos")
+            new(CfdiSourceType.Emitido, "Emitidos"),
+            new(CfdiSourceType.Recibido, "Recibidos")
         };
 
         _selectedSource = SourceOptions[0];
@@ -163,7 +163,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
                 Environment.UserName);
 
             TotalXmlRegistrados += result.TotalImportados;
-            SetFeedback(result.Message);
+            SetFeedback(result.Message, true);
             StatusLabel = "XML importado";
         }
         catch (Exception ex)
@@ -203,7 +203,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
 
             SetProgress(
                 "Solicitando XML SAT. Esto puede tardar varios minutos...",
-                indeterminate: true);
+                isIndeterminate: true);
 
             var result = await _xmlDownloadService.ExecuteAsync(
                 BuildQuery(),
@@ -220,8 +220,8 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
 
             var cleanFeedback = BuildDownloadFeedback(result);
             var isSatDownloadError =
-                result.EstatusSolicitud == SatRequestStatus.ErrorSolicitud ||
-                result.EstatusSolicitud == SatRequestStatus.ErrorDescarga;
+                result.EstatusSolicitud == SatRequestStatus.Rechazada ||
+                result.EstatusSolicitud == SatRequestStatus.Error;
             SetFeedback(
                 cleanFeedback,
                 !isSatDownloadError);
@@ -278,7 +278,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
         {
             IsBusy = true;
             StatusLabel = "Consultando";
-            SetProgress("Consultando solicitudes almacenadas...", indeterminate: true);
+            SetProgress("Consultando solicitudes almacenadas...", isIndeterminate: true);
 
             var items = await _xmlDownloadService.GetRequestsAsync(
                 _sessionState.EmpresaFiscalId,
@@ -296,7 +296,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
             TotalPaquetes = items.Sum(item => item.TotalPaquetes);
             TotalXmlRegistrados = items.Sum(item => item.TotalXml);
             UltimaSolicitudSatId = items.FirstOrDefault()?.SolicitudSatId ?? UltimaSolicitudSatId;
-            SetFeedback($"Se cargaron {items.Count} solicitudes XML almacenadas para el rango indicado.");
+            SetFeedback($"Se cargaron {items.Count} solicitudes XML almacenadas para el rango indicado.", true);
             StatusLabel = "Consulta local";
         }
         catch (Exception ex)
@@ -330,7 +330,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
         {
             IsBusy = true;
             StatusLabel = "Generando PDF";
-            SetProgress("Generando representaciones PDF...", indeterminate: true);
+            SetProgress("Generando representaciones PDF...", isIndeterminate: true);
 
             var result = await _cfdiPdfGenerationService.GenerateAsync(
                 _sessionState.EmpresaFiscalId,
@@ -342,7 +342,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
                 Environment.UserName);
 
             TotalPdfsGenerados = result.TotalGenerados;
-            SetFeedback(result.Message);
+            SetFeedback(result.Message, true);
             StatusLabel = "PDF listo";
         }
         catch (Exception ex)
@@ -375,8 +375,8 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
 
     private static string BuildDownloadFeedback(XmlDownloadExecutionResultDto result)
     {
-        if (result.EstatusSolicitud == SatRequestStatus.ErrorSolicitud ||
-            result.EstatusSolicitud == SatRequestStatus.ErrorDescarga)
+        if (result.EstatusSolicitud == SatRequestStatus.Rechazada ||
+            result.EstatusSolicitud == SatRequestStatus.Error)
         {
             return "No fue posible completar la descarga XML porque SAT no esta respondiendo correctamente en este momento.";
         }
@@ -386,7 +386,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
             return "Descarga XML completada correctamente.";
         }
 
-        if (result.EstatusSolicitud == SatRequestStatus.Recibida ||
+        if (result.EstatusSolicitud == SatRequestStatus.Aceptada ||
             result.EstatusSolicitud == SatRequestStatus.EnProceso)
         {
             return "La solicitud XML se envio correctamente. SAT aun no devuelve paquetes para ese rango.";

@@ -78,7 +78,7 @@ public sealed class XmlProcessingModuleViewModel : ModuleViewModelBase
                 PendingItems.Add(new XmlPendingItemViewModel(item));
 
             TotalPendientes = pending.Count;
-            SetFeedback($"Se encontraron {pending.Count} XML pendientes de procesamiento.");
+            SetFeedback($"Se encontraron {pending.Count} XML pendientes de procesamiento.", true);
             StatusLabel = "Consulta local";
         }
         catch (Exception ex)

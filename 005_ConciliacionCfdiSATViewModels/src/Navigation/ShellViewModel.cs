@@ -81,6 +81,10 @@ public sealed class ShellViewModel : ObservableObject
             "Consultas consolidadas y exportacion",
             initializationModel.ReportsModule ?? CreateUnavailableModule("Reportes y Excel")));
         NavigationItems.Add(new NavigationItemViewModel(
+            "Declaraciones",
+            "Declaraciones presentadas y compensaciones",
+            initializationModel.DeclarationsModule ?? CreateUnavailableModule("Declaraciones")));
+        NavigationItems.Add(new NavigationItemViewModel(
             "Bitacora",
             "Procesos ejecutados y errores",
             initializationModel.BitacoraModule ?? CreateUnavailableModule("Bitacora")));
