@@ -3,36 +3,22 @@ using System.Net.Sockets;
 using System.Text.Json;
 using ConciliacionCfdiSAT.Application.Configuration;
 using ConciliacionCfdiSAT.Application.Services;
-using ConciliacionCfdiSAT.Data.Connections;
 using ConciliacionCfdiSAT.Data.Repositories;
 using ConciliacionCfdiSAT.Domain.Dtos;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace ConciliacionCfdiSAT.Tests;
 
 public sealed class ConfigurationAndLicenseTests : IDisposable
 {
-    private readonly string _tmp = Directory.CreateTempSubdirectory("cfg-license-").FullName;
-    private readonly DbConnectionFactory _factory;
+    private readonly TestDatabase _db = new();
 
-    public ConfigurationAndLicenseTests()
-    {
-        var options = new DatabaseOptions { ProviderName = "Microsoft.Data.Sqlite", ConnectionString = $"Data Source={_tmp}/db.sqlite;Foreign Keys=True" };
-        DatabaseInitializer.EnsureCreated(options);
-        _factory = new DbConnectionFactory(options);
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_tmp, true);
-    }
+    public void Dispose() => _db.Dispose();
 
     [Fact]
     public async Task SaveAndActivateCompanies_KeepsOneActiveAndUpdatesSameRfc()
     {
-        var service = new ConfigurationService(new EmpresaFiscalRepository(_factory), new ConfiguracionSistemaRepository(_factory));
+        var service = new ConfigurationService(new EmpresaFiscalRepository(_db.Factory), new ConfiguracionSistemaRepository(_db.Factory));
 
         var first = await service.SaveAsync(Company(0, "AAA010101AAA", "Primera"), Config("/datos/a"), "tester");
         var current = await service.GetCurrentAsync();
@@ -63,9 +49,8 @@ public sealed class ConfigurationAndLicenseTests : IDisposable
     [Fact]
     public async Task SaveCredential_ReadsActiveBackAndUpdatesIt()
     {
-        var empresaId = (await new ConfigurationService(new EmpresaFiscalRepository(_factory), new ConfiguracionSistemaRepository(_factory))
-            .SaveAsync(Company(0, "AAA010101AAA", "Primera"), Config("/datos/a"), "tester")).EmpresaFiscalId;
-        var service = new CredentialSatService(new CredencialSatRepository(_factory));
+        var empresaId = _db.CreateCompany();
+        var service = new CredentialSatService(new CredencialSatRepository(_db.Factory));
 
         var saved = await service.SaveAsync(new CredencialSatDto
         {
@@ -88,7 +73,7 @@ public sealed class ConfigurationAndLicenseTests : IDisposable
     [Fact]
     public async Task SeedIncidenceTypes_IsIdempotent()
     {
-        var repository = new TipoIncidenciaRepository(_factory);
+        var repository = new TipoIncidenciaRepository(_db.Factory);
         var service = new CatalogSeedService(repository);
 
         await service.EnsureDefaultIncidenceTypesAsync("tester");
@@ -159,10 +144,10 @@ public sealed class ConfigurationAndLicenseTests : IDisposable
         TrialActivationUrl = $"http://127.0.0.1:{port}/api/activar-prueba.php",
         OfflineGraceDaysFallback = 7,
         TimeoutSeconds = 5
-    }, Path.Combine(_tmp, "licencia.json"));
+    }, _db.PathFor("licencia.json"));
 
     private void WriteCache(LicenseStatusDto status) =>
-        File.WriteAllText(Path.Combine(_tmp, "licencia.json"), JsonSerializer.Serialize(status, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        File.WriteAllText(_db.PathFor("licencia.json"), JsonSerializer.Serialize(status, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
 
     private static int FreePort()
     {
