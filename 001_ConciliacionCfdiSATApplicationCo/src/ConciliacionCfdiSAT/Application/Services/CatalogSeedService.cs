@@ -13,7 +13,7 @@ public sealed class CatalogSeedService : ICatalogSeedService
     public const string DiferenciaImporte = "DIFERENCIA_IMPORTE";
     public const string XmlInvalido = "XML_INVALIDO";
 
-    private static readonly (string Clave, string Nombre, string Descripcion)[] DefaultIncidenceTypes =
+    internal static readonly (string Clave, string Nombre, string Descripcion)[] DefaultIncidenceTypes =
     [
         (SinXml, "Metadata sin XML", "El CFDI aparece en la metadata del SAT pero no existe su XML en la base local."),
         (SinMetadata, "XML sin metadata", "El XML existe en la base local pero no aparece en la metadata del SAT."),
