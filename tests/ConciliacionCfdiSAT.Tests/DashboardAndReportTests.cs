@@ -5,7 +5,6 @@ using ConciliacionCfdiSAT.Domain.Entities;
 using ConciliacionCfdiSAT.Domain.Enums;
 using ConciliacionCfdiSAT.Domain.Models;
 using Microsoft.Data.Sqlite;
-using Xunit;
 
 namespace ConciliacionCfdiSAT.Tests;
 
@@ -47,7 +46,9 @@ public sealed class DashboardAndReportTests : IDisposable
             new CfdiRelacionadoRepository(_db.Factory), new CfdiComplementoRepository(_db.Factory), new CfdiParteRepository(_db.Factory), new ErrorSistemaRepository(_db.Factory), _processLog);
         Assert.Equal(5, (await xmlService.ProcessPendingAsync("test")).TotalProcesados);
 
-        var tipoId = await new TipoIncidenciaRepository(_db.Factory).CreateAsync(new TipoIncidencia { Clave = "SIN_XML", Nombre = "Sin XML", Activo = true, CreatedAt = DateTime.Now, CreatedBy = "test" });
+        var tipos = new TipoIncidenciaRepository(_db.Factory);
+        await new CatalogSeedService(tipos).EnsureDefaultIncidenceTypesAsync("test");
+        var tipoId = (await tipos.GetByClaveAsync(CatalogSeedService.SinXml))!.Id;
         var conciliaciones = new ConciliacionRepository(_db.Factory);
         var conciliacionId = await conciliaciones.CreateAsync(new Conciliacion { EmpresaFiscalId = _empresaId, Ejercicio = 2025, Mes = 3, Estatus = ReconciliationStatus.Finalizada, FechaGeneracion = DateTime.Now, CreatedAt = DateTime.Now, CreatedBy = "test" });
         await conciliaciones.CreateDetailAsync(new ConciliacionDetalle { ConciliacionId = conciliacionId, CfdiMetadataId = m1, TipoIncidenciaId = tipoId, UUID = M1, ImporteMetadata = 99m, Observaciones = "Metadata sin XML", CreatedAt = DateTime.Now, CreatedBy = "test" });
@@ -121,7 +122,7 @@ public sealed class DashboardAndReportTests : IDisposable
         Assert.Equal([("Diferencia de importe", R1), ("Sin XML", M1)],
             (await _reports.GenerateAsync(_empresaId, 2025, 3, "Diferencias")).Rows.Select(row => (row.Categoria, row.UUID)).Order());
         var incidencia = Assert.Single((await _reports.GenerateAsync(_empresaId, 2025, 0, "Incidencias")).Rows);
-        Assert.Equal(("Sin XML", M1, "Pendiente"), (incidencia.Categoria, incidencia.UUID, incidencia.Estatus));
+        Assert.Equal(("Metadata sin XML", M1, "Pendiente"), (incidencia.Categoria, incidencia.UUID, incidencia.Estatus));
         Assert.Equal([("2025-03", "Emitido", 2), ("2025-03", "Recibido", 3), ("2025-04", "Emitido", 1)],
             (await _reports.GenerateAsync(_empresaId, 2025, 0, "ResumenMensual")).Rows.Select(row => (row.Documento, row.Categoria, row.Conteo)));
 
