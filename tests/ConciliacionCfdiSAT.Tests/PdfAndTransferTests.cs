@@ -1,9 +1,7 @@
 using System.Text;
-using ConciliacionCfdiSAT.Application.Contracts.Services;
 using ConciliacionCfdiSAT.Application.Services;
 using ConciliacionCfdiSAT.Application.Support;
 using ConciliacionCfdiSAT.Data.Repositories;
-using ConciliacionCfdiSAT.Domain.Dtos;
 using ConciliacionCfdiSAT.Domain.Entities;
 using ConciliacionCfdiSAT.Domain.Enums;
 using Xunit;
@@ -21,8 +19,8 @@ public sealed class PdfAndTransferTests
     {
         using var db = new TestDatabase();
         var empresaId = await SeedAsync(db);
-        var configuracion = new ConfiguracionSistemaDto { EmpresaFiscalId = empresaId, RutaXml = db.PathFor("Empresa", "Xml"), RutaZip = db.PathFor("Empresa", "Zip"), RutaExcel = db.PathFor("Empresa", "Excel"), RutaLogs = db.PathFor("Empresa", "Logs") };
-        var service = new CfdiPdfGenerationService(new CfdiXmlRepository(db.Factory), new FakeConfigurationService(configuracion), new ProcessLogService(new BitacoraProcesoRepository(db.Factory)));
+        var configurationService = new ConfigurationService(new EmpresaFiscalRepository(db.Factory), new ConfiguracionSistemaRepository(db.Factory));
+        var service = new CfdiPdfGenerationService(new CfdiXmlRepository(db.Factory), configurationService, new ProcessLogService(new BitacoraProcesoRepository(db.Factory)));
 
         var result = await service.GenerateAsync(empresaId, Rfc, Desde, Hasta, CfdiSourceType.Recibido, null!, "test");
 
@@ -90,15 +88,5 @@ public sealed class PdfAndTransferTests
         }
 
         return empresaId;
-    }
-
-    /// <summary>Stands in for ConfigurationService: the PDF service reads only the company's folders.</summary>
-    private sealed class FakeConfigurationService(ConfiguracionSistemaDto configuracion) : IConfigurationService
-    {
-        public Task<ConfiguracionSistemaDto> GetByEmpresaFiscalIdAsync(long empresaFiscalId, CancellationToken cancellationToken = default) => Task.FromResult(configuracion);
-        public Task<ConfiguracionSistemaDto> GetCurrentAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<IReadOnlyCollection<EmpresaFiscalDto>> GetCompaniesAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task ActivateCompanyAsync(long empresaFiscalId, string usuario, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ConfiguracionSistemaDto> SaveAsync(EmpresaFiscalDto empresaFiscal, ConfiguracionSistemaDto configuracion, string usuario, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }

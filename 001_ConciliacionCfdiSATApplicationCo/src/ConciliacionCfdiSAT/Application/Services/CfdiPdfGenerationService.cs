@@ -31,7 +31,7 @@ public sealed class CfdiPdfGenerationService : ICfdiPdfGenerationService
     {
         var startedAt = DateTime.Now;
         var configuracion = await _configurationService.GetByEmpresaFiscalIdAsync(empresaFiscalId, cancellationToken);
-        var pdfDirectory = CompanyDirectoryLayout.CreateFromConfiguredPaths(rfcEmpresa, configuracion.RutaXml, configuracion.RutaZip, configuracion.RutaExcel, configuracion.RutaLogs).PdfDirectory;
+        var pdfDirectory = CompanyDirectoryLayout.CreateFromConfiguredPaths(rfcEmpresa, configuracion?.RutaXml, configuracion?.RutaZip, configuracion?.RutaExcel, configuracion?.RutaLogs).PdfDirectory;
         Directory.CreateDirectory(pdfDirectory);
         var items = await _cfdiXmlRepository.GetByRangeAsync(empresaFiscalId, fechaInicial, fechaFinal, tipoConsulta, rfcFiltro, cancellationToken);
         var generated = 0;
