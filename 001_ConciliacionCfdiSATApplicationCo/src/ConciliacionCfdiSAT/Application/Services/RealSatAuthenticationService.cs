@@ -35,7 +35,7 @@ public sealed class RealSatAuthenticationService : ISatAuthenticationService
             return new SatAuthenticationResultDto
             {
                 IsAuthenticated = false,
-                Message = "El SAT no acepto la e.firma: " + ex.Message,
+                Message = "No fue posible autenticar la e.firma ante el SAT: " + ex.Message,
                 CheckedAt = DateTime.Now
             };
         }
