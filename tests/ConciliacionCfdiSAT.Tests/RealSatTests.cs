@@ -15,6 +15,8 @@ namespace ConciliacionCfdiSAT.Tests;
 public sealed class RealSatTests : IDisposable
 {
     private const string Rfc = "AAA010101AAA";
+    private const string Emitido1 = "11111111-1111-1111-1111-111111111111";
+    private const string Emitido2 = "22222222-2222-2222-2222-222222222222";
     private readonly TestDatabase _db = new();
     private readonly SatServiceOptions _options;
     private readonly IDisposable _server;
@@ -23,8 +25,8 @@ public sealed class RealSatTests : IDisposable
     {
         var folder = _db.PathFor("sat");
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "e1.xml"), TestCfdi.Cfdi("11111111-1111-1111-1111-111111111111", Rfc, "BBB010101BBB", new DateTime(2025, 3, 5, 10, 0, 0), 1000m));
-        File.WriteAllText(Path.Combine(folder, "e2.xml"), TestCfdi.Cfdi("22222222-2222-2222-2222-222222222222", Rfc, "CCC010101CCC", new DateTime(2025, 3, 31, 18, 0, 0), 500m));
+        File.WriteAllText(Path.Combine(folder, "e1.xml"), TestCfdi.Cfdi(Emitido1, Rfc, "BBB010101BBB", new DateTime(2025, 3, 5, 10, 0, 0), 1000m));
+        File.WriteAllText(Path.Combine(folder, "e2.xml"), TestCfdi.Cfdi(Emitido2, Rfc, "CCC010101CCC", new DateTime(2025, 3, 31, 18, 0, 0), 500m));
         File.WriteAllText(Path.Combine(folder, "e3.xml"), TestCfdi.Cfdi("33333333-3333-3333-3333-333333333333", Rfc, "BBB010101BBB", new DateTime(2025, 4, 1, 9, 0, 0), 700m));
         File.WriteAllText(Path.Combine(folder, "r1.xml"), TestCfdi.Cfdi("44444444-4444-4444-4444-444444444444", "DDD010101DDD", Rfc, new DateTime(2025, 3, 10, 9, 0, 0), 300m));
         File.WriteAllText(Path.Combine(folder, "t1.xml"), TestCfdi.Retencion("55555555-5555-5555-5555-555555555555", Rfc, "BBB010101BBB", new DateTime(2025, 3, 12, 9, 0, 0), 1000m, 100m));
@@ -52,23 +54,30 @@ public sealed class RealSatTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadMetadataAndXml_FromSatStandIn()
+    public async Task DownloadMetadataAndXml_ThroughSatStandIn_StoresRecordsAndFiles()
     {
         var empresaId = _db.CreateCompany(Rfc);
-        var credenciales = new CredencialSatRepository(_db.Factory);
+        var factory = _db.Factory;
+        var credenciales = new CredencialSatRepository(factory);
         await SaveEfirmaAsync(credenciales, empresaId, "clave", DateTime.Now.AddDays(-1), DateTime.Now.AddYears(1), "clave");
-        var metadata = new RealSatMetadataService(credenciales, password => password, _options);
-        var xml = new RealSatXmlDownloadService(credenciales, password => password, _options);
+        Func<string, string> unprotect = password => password;
+        var (metadataRepository, xmlRepository, bitacoraRepository) = (new CfdiMetadataRepository(factory), new CfdiXmlRepository(factory), new BitacoraSatRepository(factory));
+        var metadataDownloadService = new MetadataDownloadService(new RealSatMetadataService(credenciales, unprotect, _options), metadataRepository, bitacoraRepository);
+        var xmlProcessingService = new XmlProcessingService(xmlRepository, new CfdiConceptoRepository(factory), new CfdiImpuestoRepository(factory), new CfdiRelacionadoRepository(factory),
+            new CfdiComplementoRepository(factory), new CfdiParteRepository(factory), new ErrorSistemaRepository(factory), new ProcessLogService(new BitacoraProcesoRepository(factory)));
+        var xmlDownloadService = new XmlDownloadService(new RealSatXmlDownloadService(credenciales, unprotect, _options), metadataRepository,
+            new SolicitudDescargaRepository(factory), new PaqueteDescargaRepository(factory), xmlRepository, bitacoraRepository, xmlProcessingService);
+        var (desde, hasta) = (new DateTime(2025, 3, 1), new DateTime(2025, 3, 31));
 
-        var response = await metadata.QueryMetadataAsync(new MetadataQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = new DateTime(2025, 3, 1), FechaFinal = new DateTime(2025, 3, 31) });
-        Assert.Equal(["11111111-1111-1111-1111-111111111111", "22222222-2222-2222-2222-222222222222"], response.Records.Select(item => item.UUID).Order());
+        var metadata = await metadataDownloadService.ExecuteAsync(new MetadataQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = desde, FechaFinal = hasta }, _db.PathFor("SatMetadata"), "tester");
+        Assert.Equal((2, 2), (metadata.TotalReceived, metadata.TotalInserted));
+        Assert.Equal([Emitido1, Emitido2], (await metadataRepository.GetByRangeAsync(empresaId, desde, hasta, CfdiSourceType.Emitido, null!)).Select(item => item.UUID).Order());
 
-        var query = new XmlDownloadQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = new DateTime(2025, 3, 1), FechaFinal = new DateTime(2025, 3, 31), RfcFiltro = "BBB010101BBB" };
-        var request = await xml.CreateRequestAsync(query);
-        var status = await xml.GetRequestStatusAsync(empresaId, request.SolicitudSatId);
-        Assert.Equal(SatRequestStatus.Finalizada, status.EstatusSolicitud);
-        var packages = await xml.DownloadPackagesAsync(empresaId, status, [], _db.PathFor("zip"), _db.PathFor("xml"));
-        Assert.Equal(1, Assert.Single(packages.Packages).TotalArchivosXml);
+        var xml = await xmlDownloadService.ExecuteAsync(new XmlDownloadQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = desde, FechaFinal = hasta, IncludeRetenciones = false }, _db.PathFor("zip"), _db.PathFor("xml"), "tester");
+        Assert.Equal((SatRequestStatus.Finalizada, 1, 2), (xml.EstatusSolicitud, xml.TotalPaquetes, xml.TotalXmlRegistrados));
+        Assert.Equal(2, Directory.GetFiles(_db.PathFor("xml"), "*.xml", SearchOption.AllDirectories).Length);
+        var stored = await xmlRepository.GetByUuidAsync(Emitido1);
+        Assert.Equal((true, true), (stored!.Procesado, stored.XmlValido));
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Globalization;
 using ConciliacionCfdiSAT.Application.Configuration;
 using ConciliacionCfdiSAT.Application.Contracts.Repositories;
 using ConciliacionCfdiSAT.Application.Contracts.Sat;
@@ -52,48 +51,12 @@ public sealed class RealSatMetadataService : ISatMetadataService
         foreach (var paquete in verification.Paquetes)
             texts.AddRange(SatDescargaMasivaClient.ReadTexts(await client.DownloadAsync(paquete, cancellationToken).ConfigureAwait(false)));
 
-        var records = texts.SelectMany(text => Parse(text, query)).ToArray();
+        var records = texts.SelectMany(text => MetadataDownloadService.ParseMetadataText(text, query.TipoConsulta, query.TipoDocumento)).ToArray();
         return new SatMetadataResponseDto
         {
             Message = $"Metadata SAT: {records.Length} registros en {verification.Paquetes.Count} paquete(s). {verification.Message}",
             SourcePayload = texts.Count == 0 ? null : string.Join(Environment.NewLine, texts),
             Records = records
         };
-    }
-
-    // Uuid~RfcEmisor~NombreEmisor~RfcReceptor~NombreReceptor~RfcPac~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion
-    private static IEnumerable<SatMetadataRecordDto> Parse(string text, MetadataQueryDto query)
-    {
-        var lines = text.Split('\n').Select(line => line.Trim().TrimStart('\uFEFF')).Where(line => line.Length > 0).ToArray();
-        if (lines.Length == 0)
-            yield break;
-
-        var header = lines[0].Split('~').Select(name => name.Trim()).ToList();
-        foreach (var line in lines.Skip(1))
-        {
-            var values = line.Split('~');
-            string? Field(string name) => header.FindIndex(item => item.Equals(name, StringComparison.OrdinalIgnoreCase)) is var index && index >= 0 && index < values.Length && values[index].Trim().Length > 0 ? values[index].Trim() : null;
-            DateTime? Date(string name) => DateTime.TryParse(Field(name), CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : null;
-            if (Field("Uuid") is not { } uuid || Date("FechaEmision") is not { } fechaEmision)
-                continue;
-
-            yield return new SatMetadataRecordDto
-            {
-                TipoConsulta = query.TipoConsulta,
-                TipoDocumento = query.TipoDocumento,
-                UUID = uuid.ToUpperInvariant(),
-                RFCEmisor = Field("RfcEmisor")?.ToUpperInvariant() ?? string.Empty,
-                NombreEmisor = Field("NombreEmisor"),
-                RFCReceptor = Field("RfcReceptor")?.ToUpperInvariant() ?? string.Empty,
-                NombreReceptor = Field("NombreReceptor"),
-                PacCertifico = Field("RfcPac"),
-                FechaEmision = fechaEmision,
-                FechaCertificacion = Date("FechaCertificacionSat"),
-                Total = decimal.TryParse(Field("Monto"), NumberStyles.Any, CultureInfo.InvariantCulture, out var total) ? total : 0m,
-                EfectoComprobante = Field("EfectoComprobante"),
-                EstatusComprobante = Field("Estatus") switch { "1" => "Vigente", "0" => "Cancelado", var estatus => estatus },
-                FechaCancelacion = Date("FechaCancelacion")
-            };
-        }
     }
 }
