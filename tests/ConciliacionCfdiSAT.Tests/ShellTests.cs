@@ -119,7 +119,7 @@ public sealed class ShellTests : IDisposable
         Assert.Contains(bitacora.Items, item => item.Mensaje.Contains("Declaraciones") || item.Mensaje.Contains("DEC-2025-03"));
     }
 
-    private static async Task<ConfigurationModuleViewModel> SaveCompanyAsync(ShellViewModel shell)
+    private async Task<ConfigurationModuleViewModel> SaveCompanyAsync(ShellViewModel shell)
     {
         var configuration = (ConfigurationModuleViewModel)Module<ConfigurationWorkspaceViewModel>(shell, "Configuracion").Tabs[0].ContentViewModel;
         configuration.Rfc = "XAXX010101ABC";
@@ -127,6 +127,10 @@ public sealed class ShellTests : IDisposable
         configuration.NombreCorto = "Comercializadora";
         configuration.EjercicioActivo = 2025;
         configuration.MesActivo = 3;
+        configuration.RutaXml = _folder.PathFor("empresa", "Xml");
+        configuration.RutaZip = _folder.PathFor("empresa", "Zip");
+        configuration.RutaExcel = _folder.PathFor("empresa", "Excel");
+        configuration.RutaLogs = _folder.PathFor("empresa", "Logs");
         configuration.SaveCommand.Execute(null);
         await WaitUntilAsync(() => configuration.SelectedEmpresa is not null && !configuration.IsBusy);
         return configuration;
