@@ -67,7 +67,7 @@ CREATE TABLE IF NOT EXISTS CfdiMetadata (
     FechaEmision TEXT NOT NULL,
     FechaCertificacion TEXT NULL,
     PacCertifico TEXT NULL,
-    Total REAL NOT NULL,
+    Total NUMERIC NOT NULL,
     EfectoComprobante TEXT NULL,
     EstatusComprobante TEXT NULL,
     FechaCancelacion TEXT NULL,
@@ -141,11 +141,11 @@ CREATE TABLE IF NOT EXISTS CfdiXml (
     Serie TEXT NULL,
     Folio TEXT NULL,
     FechaEmision TEXT NOT NULL,
-    Subtotal REAL NOT NULL,
-    Descuento REAL NOT NULL,
-    Total REAL NOT NULL,
+    Subtotal NUMERIC NOT NULL,
+    Descuento NUMERIC NOT NULL,
+    Total NUMERIC NOT NULL,
     Moneda TEXT NULL,
-    TipoCambio REAL NOT NULL,
+    TipoCambio NUMERIC NOT NULL,
     TipoComprobante TEXT NULL,
     MetodoPago TEXT NULL,
     FormaPago TEXT NULL,
@@ -167,13 +167,13 @@ CREATE TABLE IF NOT EXISTS CfdiConceptos (
     CfdiXmlId INTEGER NOT NULL REFERENCES CfdiXml (Id),
     ClaveProdServ TEXT NULL,
     NoIdentificacion TEXT NULL,
-    Cantidad REAL NOT NULL,
+    Cantidad NUMERIC NOT NULL,
     ClaveUnidad TEXT NULL,
     Unidad TEXT NULL,
     Descripcion TEXT NULL,
-    ValorUnitario REAL NOT NULL,
-    Importe REAL NOT NULL,
-    Descuento REAL NULL,
+    ValorUnitario NUMERIC NOT NULL,
+    Importe NUMERIC NOT NULL,
+    Descuento NUMERIC NULL,
     ObjetoImpuesto TEXT NULL);
 CREATE INDEX IF NOT EXISTS IX_CfdiConceptos_Xml ON CfdiConceptos (CfdiXmlId);
 
@@ -184,9 +184,9 @@ CREATE TABLE IF NOT EXISTS CfdiImpuestos (
     TipoImpuesto TEXT NOT NULL,
     Impuesto TEXT NULL,
     TipoFactor TEXT NULL,
-    TasaOCuota REAL NULL,
-    Base REAL NOT NULL,
-    Importe REAL NOT NULL);
+    TasaOCuota NUMERIC NULL,
+    Base NUMERIC NOT NULL,
+    Importe NUMERIC NOT NULL);
 CREATE INDEX IF NOT EXISTS IX_CfdiImpuestos_Xml ON CfdiImpuestos (CfdiXmlId);
 
 CREATE TABLE IF NOT EXISTS CfdiRelacionados (
@@ -210,11 +210,11 @@ CREATE TABLE IF NOT EXISTS CfdiPartes (
     CfdiXmlId INTEGER NOT NULL REFERENCES CfdiXml (Id),
     ClaveProdServ TEXT NULL,
     NoIdentificacion TEXT NULL,
-    Cantidad REAL NOT NULL,
+    Cantidad NUMERIC NOT NULL,
     Unidad TEXT NULL,
     Descripcion TEXT NULL,
-    ValorUnitario REAL NOT NULL,
-    Importe REAL NOT NULL);
+    ValorUnitario NUMERIC NOT NULL,
+    Importe NUMERIC NOT NULL);
 CREATE INDEX IF NOT EXISTS IX_CfdiPartes_Xml ON CfdiPartes (CfdiXmlId);
 
 CREATE TABLE IF NOT EXISTS ErroresSistema (
@@ -259,8 +259,8 @@ CREATE TABLE IF NOT EXISTS ConciliacionDetalle (
     CfdiXmlId INTEGER NULL REFERENCES CfdiXml (Id),
     TipoIncidenciaId INTEGER NULL REFERENCES TiposIncidencia (Id),
     UUID TEXT NOT NULL COLLATE NOCASE,
-    ImporteMetadata REAL NOT NULL,
-    ImporteXml REAL NOT NULL,
+    ImporteMetadata NUMERIC NOT NULL,
+    ImporteXml NUMERIC NOT NULL,
     Observaciones TEXT NULL,
     Atendida INTEGER NOT NULL,
     CreatedAt TEXT NOT NULL, CreatedBy TEXT NOT NULL, UpdatedAt TEXT NULL, UpdatedBy TEXT NULL);
@@ -282,14 +282,14 @@ CREATE TABLE IF NOT EXISTS DeclaracionesPresentadas (
     FechaPresentacion TEXT NOT NULL,
     Ejercicio INTEGER NOT NULL,
     Periodo INTEGER NOT NULL,
-    IvaFavor REAL NOT NULL,
-    IvaContra REAL NOT NULL,
-    IsrPagar REAL NOT NULL,
-    IepsPagar REAL NOT NULL,
-    TotalCompensacionIsr REAL NOT NULL,
-    TotalCompensacionIva REAL NOT NULL,
-    IsrRemanente REAL NOT NULL,
-    IvaRemanente REAL NOT NULL,
+    IvaFavor NUMERIC NOT NULL,
+    IvaContra NUMERIC NOT NULL,
+    IsrPagar NUMERIC NOT NULL,
+    IepsPagar NUMERIC NOT NULL,
+    TotalCompensacionIsr NUMERIC NOT NULL,
+    TotalCompensacionIva NUMERIC NOT NULL,
+    IsrRemanente NUMERIC NOT NULL,
+    IvaRemanente NUMERIC NOT NULL,
     Observaciones TEXT NOT NULL,
     CreatedAt TEXT NOT NULL, CreatedBy TEXT NOT NULL, UpdatedAt TEXT NULL, UpdatedBy TEXT NULL);
 CREATE INDEX IF NOT EXISTS IX_DeclaracionesPresentadas_Empresa ON DeclaracionesPresentadas (EmpresaFiscalId, FechaPresentacion);
@@ -299,8 +299,8 @@ CREATE TABLE IF NOT EXISTS DeclaracionCompensaciones (
     DeclaracionPresentadaId INTEGER NOT NULL REFERENCES DeclaracionesPresentadas (Id),
     Impuesto INTEGER NOT NULL,
     FolioOrigen TEXT NOT NULL,
-    ImporteAplicado REAL NOT NULL,
-    RemanentePosterior REAL NOT NULL,
+    ImporteAplicado NUMERIC NOT NULL,
+    RemanentePosterior NUMERIC NOT NULL,
     Observaciones TEXT NOT NULL,
     CreatedAt TEXT NOT NULL, CreatedBy TEXT NOT NULL, UpdatedAt TEXT NULL, UpdatedBy TEXT NULL);
 CREATE INDEX IF NOT EXISTS IX_DeclaracionCompensaciones_Declaracion ON DeclaracionCompensaciones (DeclaracionPresentadaId);
