@@ -35,7 +35,6 @@ public sealed class ProcessLogService : IProcessLogService
     {
         var items = await _bitacoraProcesoRepository.GetLatestAsync(top, cancellationToken).ConfigureAwait(false);
         return items
-            .OrderByDescending(item => item.FechaInicio)
             .Select(item => new ProcessExecutionResultDto
             {
                 Resultado = item.Resultado,
