@@ -57,16 +57,7 @@ public sealed class RealSatTests : IDisposable
     public async Task DownloadMetadataAndXml_ThroughSatStandIn_StoresRecordsAndFiles()
     {
         var empresaId = _db.CreateCompany(Rfc);
-        var factory = _db.Factory;
-        var credenciales = new CredencialSatRepository(factory);
-        await SaveEfirmaAsync(credenciales, empresaId, "clave", DateTime.Now.AddDays(-1), DateTime.Now.AddYears(1), "clave");
-        Func<string, string> unprotect = password => password;
-        var (metadataRepository, xmlRepository, bitacoraRepository) = (new CfdiMetadataRepository(factory), new CfdiXmlRepository(factory), new BitacoraSatRepository(factory));
-        var metadataDownloadService = new MetadataDownloadService(new RealSatMetadataService(credenciales, unprotect, _options), metadataRepository, bitacoraRepository);
-        var xmlProcessingService = new XmlProcessingService(xmlRepository, new CfdiConceptoRepository(factory), new CfdiImpuestoRepository(factory), new CfdiRelacionadoRepository(factory),
-            new CfdiComplementoRepository(factory), new CfdiParteRepository(factory), new ErrorSistemaRepository(factory), new ProcessLogService(new BitacoraProcesoRepository(factory)));
-        var xmlDownloadService = new XmlDownloadService(new RealSatXmlDownloadService(credenciales, unprotect, _options), metadataRepository,
-            new SolicitudDescargaRepository(factory), new PaqueteDescargaRepository(factory), xmlRepository, bitacoraRepository, xmlProcessingService);
+        var (metadataDownloadService, xmlDownloadService, _, metadataRepository, xmlRepository) = await BuildServicesAsync(empresaId);
         var (desde, hasta) = (new DateTime(2025, 3, 1), new DateTime(2025, 3, 31));
 
         var metadata = await metadataDownloadService.ExecuteAsync(new MetadataQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = desde, FechaFinal = hasta }, _db.PathFor("SatMetadata"), "tester");
@@ -78,6 +69,22 @@ public sealed class RealSatTests : IDisposable
         Assert.Equal(2, Directory.GetFiles(_db.PathFor("xml"), "*.xml", SearchOption.AllDirectories).Length);
         var stored = await xmlRepository.GetByUuidAsync(Emitido1);
         Assert.Equal((true, true), (stored!.Procesado, stored.XmlValido));
+    }
+
+    [Fact]
+    public async Task XmlDownloadedBeforeItsMetadata_IsProcessedAsPendingCfdi()
+    {
+        var empresaId = _db.CreateCompany(Rfc);
+        var (metadataDownloadService, xmlDownloadService, xmlProcessingService, _, xmlRepository) = await BuildServicesAsync(empresaId);
+        var (desde, hasta) = (new DateTime(2025, 3, 1), new DateTime(2025, 3, 31));
+
+        var xml = await xmlDownloadService.ExecuteAsync(new XmlDownloadQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = desde, FechaFinal = hasta, IncludeRetenciones = false }, _db.PathFor("zip"), _db.PathFor("xml"), "tester");
+        await metadataDownloadService.ExecuteAsync(new MetadataQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Emitido, FechaInicial = desde, FechaFinal = hasta }, _db.PathFor("SatMetadata"), "tester");
+        var processing = await xmlProcessingService.ProcessPendingAsync("tester", null, default, CfdiDocumentType.Cfdi);
+
+        Assert.Equal((2, 2, 0), (xml.TotalXmlRegistrados, processing.TotalProcesados, processing.TotalConError));
+        var stored = await xmlRepository.GetByUuidAsync(Emitido1);
+        Assert.Equal((null, true), (stored!.CfdiMetadataId, stored.Procesado));
     }
 
     [Fact]
@@ -99,6 +106,22 @@ public sealed class RealSatTests : IDisposable
         var expired = await service.ValidateCredentialsAsync(caduca);
         Assert.False(expired.IsAuthenticated);
         Assert.Contains("Certificado caduco", expired.Message);
+    }
+
+    /// <summary>The Real SAT services joined as ShellBootstrapper.Build joins them, for a company with a valid e.firma.</summary>
+    private async Task<(MetadataDownloadService, XmlDownloadService, XmlProcessingService, CfdiMetadataRepository, CfdiXmlRepository)> BuildServicesAsync(long empresaId)
+    {
+        var factory = _db.Factory;
+        var credenciales = new CredencialSatRepository(factory);
+        await SaveEfirmaAsync(credenciales, empresaId, "clave", DateTime.Now.AddDays(-1), DateTime.Now.AddYears(1), "clave");
+        Func<string, string> unprotect = password => password;
+        var (metadataRepository, xmlRepository, bitacoraRepository) = (new CfdiMetadataRepository(factory), new CfdiXmlRepository(factory), new BitacoraSatRepository(factory));
+        var xmlProcessingService = new XmlProcessingService(xmlRepository, new CfdiConceptoRepository(factory), new CfdiImpuestoRepository(factory), new CfdiRelacionadoRepository(factory),
+            new CfdiComplementoRepository(factory), new CfdiParteRepository(factory), new ErrorSistemaRepository(factory), new ProcessLogService(new BitacoraProcesoRepository(factory)));
+        return (new MetadataDownloadService(new RealSatMetadataService(credenciales, unprotect, _options), metadataRepository, bitacoraRepository),
+            new XmlDownloadService(new RealSatXmlDownloadService(credenciales, unprotect, _options), metadataRepository,
+                new SolicitudDescargaRepository(factory), new PaqueteDescargaRepository(factory), xmlRepository, bitacoraRepository, xmlProcessingService),
+            xmlProcessingService, metadataRepository, xmlRepository);
     }
 
     /// <summary>An e.firma as SAT issues it: RFC in x500UniqueIdentifier, .cer in DER, .key as encrypted PKCS#8 DER.</summary>

@@ -120,6 +120,34 @@ public sealed class SatMockFlowTests
     }
 
     [Fact]
+    public async Task PortalMetadataImportedAgainUpdatesTheChangedStatusAndTheReconciliationReportsTheCancellation()
+    {
+        using var db = new TestDatabase();
+        var flow = new MockFlow(db);
+        var empresaId = db.CreateCompany(Rfc);
+        const string linea = "~PRO010101AB1~Proveedor~" + Rfc + "~Empresa~SAT970701NN3~2025-03-10 10:00:00~2025-03-10 10:05:00~1160.00~I~";
+        Directory.CreateDirectory(db.PathFor("Portal"));
+        File.WriteAllText(db.PathFor("Portal", "vigente.txt"), string.Join("\r\n", PortalHeader, "11111111-1111-1111-1111-111111111111" + linea + "1~", "22222222-2222-2222-2222-222222222222" + linea + "1~"));
+        File.WriteAllText(db.PathFor("Portal", "cancelado.txt"), string.Join("\r\n", PortalHeader, "11111111-1111-1111-1111-111111111111" + linea + "0~2025-03-20 09:00:00", "22222222-2222-2222-2222-222222222222" + linea + "1~"));
+        var query = new MetadataQueryDto { EmpresaFiscalId = empresaId, RfcEmpresa = Rfc, TipoConsulta = CfdiSourceType.Recibido, FechaInicial = new(2025, 3, 1), FechaFinal = new(2025, 3, 31) };
+
+        await flow.Metadata.ImportFromFilesAsync(query, [db.PathFor("Portal", "vigente.txt")], db.PathFor("Logs"), "test");
+        var result = await flow.Metadata.ImportFromFilesAsync(query, [db.PathFor("Portal", "cancelado.txt")], db.PathFor("Logs"), "revisor");
+
+        Assert.Equal((0, 1, 1), (result.TotalInserted, result.TotalUpdated, result.TotalSkipped));
+        Assert.Contains("Actualizados: 1", result.Message);
+        var rows = (await flow.MetadataRepository.GetByPeriodAsync(empresaId, 2025, 3, CfdiSourceType.Recibido)).OrderBy(row => row.UUID).ToArray();
+        Assert.Equal(("Cancelado", new DateTime(2025, 3, 20, 9, 0, 0), "revisor"), (rows[0].EstatusComprobante, rows[0].FechaCancelacion, rows[0].UpdatedBy));
+        Assert.Equal(("Vigente", null), (rows[1].EstatusComprobante, rows[1].UpdatedBy));
+
+        var tipos = new TipoIncidenciaRepository(db.Factory);
+        await new CatalogSeedService(tipos).EnsureDefaultIncidenceTypesAsync("test");
+        var conciliacion = await new ReconciliationService(flow.MetadataRepository, flow.XmlRepository, new ConciliacionRepository(db.Factory), tipos, new ProcessLogService(new BitacoraProcesoRepository(db.Factory)))
+            .GenerateAsync(empresaId, 2025, 3, "Marzo", "test");
+        Assert.Equal("CFDI cancelado", conciliacion.Detalles.Single(item => item.UUID == rows[0].UUID).TipoIncidencia);
+    }
+
+    [Fact]
     public async Task LocalFolderImportRegistersTheCompanyCfdiFromXmlAndZipAndSkipsTheRest()
     {
         using var db = new TestDatabase();

@@ -68,10 +68,13 @@ WHERE Id = @Id;";
         const string sql = @"SELECT x.*
 FROM CfdiXml x
 LEFT JOIN CfdiMetadata m ON m.Id = x.CfdiMetadataId
+LEFT JOIN CfdiMetadata mu ON x.CfdiMetadataId IS NULL
+                          AND mu.EmpresaFiscalId = x.EmpresaFiscalId
+                          AND UPPER(mu.UUID) = UPPER(x.UUID)
 WHERE x.Procesado = 0
   AND (
         @TipoDocumento IS NULL
-        OR m.TipoDocumento = @TipoDocumento
+        OR COALESCE(m.TipoDocumento, mu.TipoDocumento) = @TipoDocumento
         OR (@TipoDocumento = @Retencion AND UPPER(IFNULL(x.TipoComprobante, '')) = 'R')
       )
 ORDER BY x.FechaEmision;";

@@ -7,6 +7,7 @@ public sealed class MetadataDownloadResultDto
     public string? SourceFilePath { get; set; }
     public int TotalReceived { get; set; }
     public int TotalInserted { get; set; }
+    public int TotalUpdated { get; set; }
     public int TotalSkipped { get; set; }
     public IReadOnlyCollection<SatMetadataRecordDto> Records { get; set; } = Array.Empty<SatMetadataRecordDto>();
 }

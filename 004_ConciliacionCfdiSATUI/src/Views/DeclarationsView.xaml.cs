@@ -17,6 +17,9 @@ public partial class DeclarationsView : UserControl
 
     private void UserControl_OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
+        if (e.Key is Key.F5 or Key.F11)
+            (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+
         if (e.Key == Key.F5 && ViewModel.SaveCommand.CanExecute(null))
         {
             e.Handled = true;

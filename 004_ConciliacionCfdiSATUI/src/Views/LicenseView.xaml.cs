@@ -72,6 +72,9 @@ public partial class LicenseView : UserControl
 
     private void UserControl_OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
+        if (e.Key is Key.F5 or Key.F11)
+            (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+
         if (e.Key == Key.F5 && ViewModel.ShowTrialRegistration && ViewModel.ShowTrialActivateButton && ViewModel.ActivateTrialCommand.CanExecute(null))
         {
             e.Handled = true;

@@ -33,6 +33,9 @@ public partial class XmlDownloadView : UserControl
 
     private void UserControl_OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
+        if (e.Key is Key.Enter or Key.F5)
+            (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+
         if (e.Key == Key.Enter && ViewModel.DownloadCommand.CanExecute(null))
         {
             e.Handled = true;

@@ -56,7 +56,7 @@ public sealed class MetadataDownloadService : IMetadataDownloadService
             .ToArray();
         var records = new List<SatMetadataRecordDto>();
         var copies = new List<string>();
-        int inserted = 0, skipped = 0, unreadable = 0;
+        int inserted = 0, updated = 0, skipped = 0, unreadable = 0;
 
         foreach (var file in files)
         {
@@ -77,6 +77,7 @@ public sealed class MetadataDownloadService : IMetadataDownloadService
                 var partial = await PersistAsync(query, fileRecords, DownloadOriginType.ImportacionLocal, copy, usuario, cancellationToken);
                 records.AddRange(partial.Records);
                 inserted += partial.TotalInserted;
+                updated += partial.TotalUpdated;
                 skipped += partial.TotalSkipped;
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
@@ -85,13 +86,14 @@ public sealed class MetadataDownloadService : IMetadataDownloadService
             }
         }
 
-        var message = $"Se importaron {inserted} registros nuevos de {records.Count} leidos en {copies.Count} archivo(s) de metadata. Sin cambios: {skipped}. Archivos no legibles: {unreadable}.";
+        var message = $"Se importaron {inserted} registros nuevos de {records.Count} leidos en {copies.Count} archivo(s) de metadata. Actualizados: {updated}. Sin cambios: {skipped}. Archivos no legibles: {unreadable}.";
         await LogAsync("Importacion metadata local", unreadable == 0 ? ProcessResultType.Exitoso : ProcessResultType.ConAdvertencias, message, startedAt, usuario, cancellationToken);
         return new MetadataDownloadResultDto
         {
             Records = records,
             TotalReceived = records.Count,
             TotalInserted = inserted,
+            TotalUpdated = updated,
             TotalSkipped = skipped,
             SourceFilePath = copies.Count == 1 ? copies[0] : copies.Count > 1 ? storageDirectory : null,
             Message = message
@@ -186,14 +188,31 @@ public sealed class MetadataDownloadService : IMetadataDownloadService
     private async Task<MetadataDownloadResultDto> PersistAsync(MetadataQueryDto query, IEnumerable<SatMetadataRecordDto> records, DownloadOriginType origen, string? sourceFile, string usuario, CancellationToken cancellationToken)
     {
         var unique = records.Where(record => !string.IsNullOrWhiteSpace(record.UUID)).DistinctBy(record => record.UUID.Trim().ToUpperInvariant()).ToArray();
-        var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var existing = new Dictionary<string, CfdiMetadata>(StringComparer.OrdinalIgnoreCase);
         foreach (var chunk in unique.Chunk(500))
         {
             var stored = await _cfdiMetadataRepository.GetByUuidsAsync(query.EmpresaFiscalId, chunk.Select(record => record.UUID), query.TipoConsulta, cancellationToken, query.TipoDocumento);
-            existing.UnionWith(stored.Select(item => item.UUID.Trim()));
+            foreach (var item in stored)
+                existing[item.UUID.Trim()] = item;
         }
 
-        var nuevos = unique.Where(record => !existing.Contains(record.UUID.Trim())).Select(record => new CfdiMetadata
+        var actualizados = 0;
+        foreach (var record in unique.Where(record => existing.ContainsKey(record.UUID.Trim())))
+        {
+            var item = existing[record.UUID.Trim()];
+            var estatus = NormalizeStatus(record.EstatusComprobante);
+            if (estatus is null || (estatus == item.EstatusComprobante && record.FechaCancelacion == item.FechaCancelacion))
+                continue;
+
+            item.EstatusComprobante = estatus;
+            item.FechaCancelacion = record.FechaCancelacion;
+            item.UpdatedAt = DateTime.Now;
+            item.UpdatedBy = usuario;
+            await _cfdiMetadataRepository.UpdateAsync(item, cancellationToken);
+            actualizados++;
+        }
+
+        var nuevos = unique.Where(record => !existing.ContainsKey(record.UUID.Trim())).Select(record => new CfdiMetadata
         {
             EmpresaFiscalId = query.EmpresaFiscalId,
             UUID = record.UUID.Trim().ToUpperInvariant(),
@@ -227,9 +246,10 @@ public sealed class MetadataDownloadService : IMetadataDownloadService
             Records = unique,
             TotalReceived = unique.Length,
             TotalInserted = nuevos.Length,
-            TotalSkipped = unique.Length - nuevos.Length,
+            TotalUpdated = actualizados,
+            TotalSkipped = unique.Length - nuevos.Length - actualizados,
             SourceFilePath = sourceFile,
-            Message = $"Recibidos: {unique.Length}. Nuevos: {nuevos.Length}. Sin cambios: {unique.Length - nuevos.Length}."
+            Message = $"Recibidos: {unique.Length}. Nuevos: {nuevos.Length}. Actualizados: {actualizados}. Sin cambios: {unique.Length - nuevos.Length - actualizados}."
         };
     }
 
