@@ -244,6 +244,7 @@ CREATE TABLE IF NOT EXISTS Conciliaciones (
     EmpresaFiscalId INTEGER NOT NULL REFERENCES EmpresasFiscales (Id),
     Ejercicio INTEGER NOT NULL,
     Mes INTEGER NOT NULL,
+    TipoDocumento INTEGER NOT NULL DEFAULT 1,
     Estatus INTEGER NOT NULL,
     TotalRegistros INTEGER NOT NULL,
     TotalIncidencias INTEGER NOT NULL,

@@ -101,6 +101,8 @@ public sealed class DashboardAndReportTests : IDisposable
         Assert.Equal((2500m, 1689.19m, 84.33m, -215.67m, 400m), (isr.BaseGravable, isr.LimiteInferiorAplicado, isr.IsrResultante, isr.IsrAPagar, isr.IvaAPagar));
         var flat = await taxes.CalculateTaxesAsync(_empresaId, 2025, [3, 4], taxes.GetAvailableRegimes().Single(item => item.Clave == "625"), [], 2.5m);
         Assert.Equal((3000m, 75m), (flat.BaseGravable, flat.IsrResultante));
+        // RIF bimesters (March-April, May-June) and the AGAPES semesters take the tariff accumulated to their last month.
+        Assert.Equal([3378.36m, 5067.54m, 5067.54m, 10135.11m], new[] { "TBL_ANEXO8_25", "TBL_ANEXO8_26", "TBL_ANEXO8_21", "TBL_ANEXO8_22" }.Select(id => taxes.GetIsrTable(id).First().LimiteSuperior));
 
         // At start-up there may be no company yet.
         Assert.Equal("Sin empresa activa", (await dashboard.GetSummaryAsync(0, "", "", 2025, [3])).EstatusConfiguracion);

@@ -43,10 +43,12 @@ public sealed class DatabaseAndXmlProcessingTests
         await RegisterAsync(database, empresaId, cfdiUuid, TestCfdi.Cfdi(cfdiUuid, "AAA010101AAA", "BBB010101BBB", fecha, 1000m), fecha, CfdiDocumentType.Cfdi);
         await RegisterAsync(database, empresaId, retencionUuid, TestCfdi.Retencion(retencionUuid, "CCC010101CCC", "AAA010101AAA", fecha, 5000m, 500m), fecha, CfdiDocumentType.Retencion);
         await RegisterAsync(database, empresaId, "99999999-0000-0000-0000-000000000000", "<cfdi:Comprobante", fecha, CfdiDocumentType.Cfdi);
+        const string cfdi33Uuid = "33333333-3333-3333-3333-333333333333";
+        await RegisterAsync(database, empresaId, cfdi33Uuid, TestCfdi.Cfdi(cfdi33Uuid, "AAA010101AAA", "BBB010101BBB", fecha, 500m).Replace("cfd/4", "cfd/3").Replace("Version=\"4.0\"", "Version=\"3.3\""), fecha, CfdiDocumentType.Cfdi);
 
         var result = await service.ProcessPendingAsync("test");
 
-        Assert.Equal((3, 2, 1), (result.TotalPendientes, result.TotalProcesados, result.TotalConError));
+        Assert.Equal((4, 3, 1), (result.TotalPendientes, result.TotalProcesados, result.TotalConError));
         var cfdi = await xmlRepository.GetByUuidAsync(cfdiUuid);
         Assert.True(cfdi!.Procesado && cfdi.XmlValido);
         Assert.Equal(("4.0", "I", "PUE", 1060m), (cfdi.VersionCfdi, cfdi.TipoComprobante, cfdi.MetodoPago, cfdi.Total));
@@ -58,6 +60,8 @@ public sealed class DatabaseAndXmlProcessingTests
 
         using var connection = factory.CreateConnection();
         Assert.Equal(1, connection.ExecuteScalar<int>("SELECT COUNT(*) FROM CfdiConceptos c JOIN CfdiXml x ON x.Id = c.CfdiXmlId WHERE x.UUID = @cfdiUuid", new { cfdiUuid }));
+        // A CFDI 3.3 keeps its concepts and taxes under its own namespace.
+        Assert.Equal((1, 4), (connection.ExecuteScalar<int>("SELECT COUNT(*) FROM CfdiConceptos c JOIN CfdiXml x ON x.Id = c.CfdiXmlId WHERE x.UUID = @cfdi33Uuid", new { cfdi33Uuid }), connection.ExecuteScalar<int>("SELECT COUNT(*) FROM CfdiImpuestos i JOIN CfdiXml x ON x.Id = i.CfdiXmlId WHERE x.UUID = @cfdi33Uuid", new { cfdi33Uuid })));
         Assert.Equal(4, connection.ExecuteScalar<int>("SELECT COUNT(*) FROM CfdiImpuestos i JOIN CfdiXml x ON x.Id = i.CfdiXmlId WHERE x.UUID = @cfdiUuid", new { cfdiUuid }));
         Assert.Equal("TimbreFiscalDigital", connection.ExecuteScalar<string>("SELECT c.NombreComplemento FROM CfdiComplementos c JOIN CfdiXml x ON x.Id = c.CfdiXmlId WHERE x.UUID = @cfdiUuid", new { cfdiUuid }));
         Assert.Equal(1, connection.ExecuteScalar<int>("SELECT COUNT(*) FROM CfdiXml WHERE XmlValido = 0 AND MensajeError IS NOT NULL"));

@@ -4,6 +4,7 @@ using ConciliacionCfdiSAT.Application.Support;
 using ConciliacionCfdiSAT.Data.Repositories;
 using ConciliacionCfdiSAT.Domain.Entities;
 using ConciliacionCfdiSAT.Domain.Enums;
+using Dapper;
 using Xunit;
 
 namespace ConciliacionCfdiSAT.Tests;
@@ -36,6 +37,9 @@ public sealed class PdfAndTransferTests
         using var source = new TestDatabase();
         using var target = new TestDatabase();
         await SeedAsync(source);
+        // The package carries a column this database lacks (as from a newer version): only known columns are written.
+        using (var connection = source.Factory.CreateConnection())
+            connection.Execute("ALTER TABLE CfdiMetadata ADD COLUMN Nota TEXT;");
         var package = source.PathFor("paquete.zip");
         var exported = await new DataTransferService(source.Options.ConnectionString, new ProcessLogService(new BitacoraProcesoRepository(source.Factory))).ExportAsync(package, "test");
         Assert.Equal((1, 2), (exported.TotalEmpresas, exported.TotalArchivos));

@@ -57,6 +57,11 @@ public sealed class ReconciliationAndDeclarationTests : IDisposable
         Assert.Equal((4, 3, "Finalizada", "Conciliacion marzo"), (latest.TotalRegistros, latest.TotalIncidencias, latest.Estatus, latest.Observaciones));
         Assert.Equal(result.Detalles.Select(item => (item.UUID, item.TipoIncidencia)), latest.Detalles.Select(item => (item.UUID, item.TipoIncidencia)));
         Assert.Null(await service.GetLatestAsync(_empresaId, 2024, 4));
+
+        // A retention reconciliation of the same month is kept apart from the CFDI one.
+        var retenciones = await service.GenerateAsync(_empresaId, 2024, 3, "Retenciones marzo", "test", default, CfdiDocumentType.Retencion);
+        Assert.Equal(result.ConciliacionId, (await service.GetLatestAsync(_empresaId, 2024, 3)).ConciliacionId);
+        Assert.Equal(retenciones.ConciliacionId, (await service.GetLatestAsync(_empresaId, 2024, 3, default, CfdiDocumentType.Retencion)).ConciliacionId);
     }
 
     [Fact]

@@ -168,13 +168,14 @@ public sealed class SatMockFlowTests
             writer.Write(TestCfdi.Cfdi(vigente, "PRO010101AB1", Rfc, fecha, 1000m));
         File.WriteAllText(Path.Combine(folder, "b.xml"), TestCfdi.Cfdi(cancelado, "PRO010101AB1", Rfc, fecha, 1000m));
         File.WriteAllText(Path.Combine(folder, "nota.xml"), "<nota>no es un CFDI</nota>");
+        File.WriteAllText(Path.Combine(folder, "danado.zip"), "no es un ZIP");
         File.WriteAllText(Path.Combine(folder, "ajeno.xml"), TestCfdi.Cfdi("AAAAAAAA-0000-0000-0000-000000000003", "PRO010101AB1", "ZZZ010101ZZZ", fecha, 1000m));
 
         var result = await flow.Import.ImportDirectoryAsync(empresaId, folder, db.PathFor("Xml"), CfdiSourceType.Recibido, "test");
         var again = await flow.Import.ImportDirectoryAsync(empresaId, folder, db.PathFor("Xml"), CfdiSourceType.Recibido, "test");
 
-        Assert.Equal((4, 2, 2), (result.TotalEncontrados, result.TotalImportados, result.TotalOmitidos));
-        Assert.Equal((4, 0, 4), (again.TotalEncontrados, again.TotalImportados, again.TotalOmitidos));
+        Assert.Equal((5, 2, 3), (result.TotalEncontrados, result.TotalImportados, result.TotalOmitidos));
+        Assert.Equal((5, 0, 5), (again.TotalEncontrados, again.TotalImportados, again.TotalOmitidos));
         var rows = await flow.XmlRepository.GetPendingProcessingAsync(default, CfdiDocumentType.Cfdi);
         Assert.Equal([(vigente, "Vigente"), (cancelado, "Cancelado")], rows.OrderBy(row => row.UUID).Select(row => (row.UUID, row.EstadoCfdi)));
         Assert.All(rows, row => Assert.True(File.Exists(row.RutaXml) && row.CfdiMetadataId > 0 && row.FechaEmision == fecha && !row.Procesado));

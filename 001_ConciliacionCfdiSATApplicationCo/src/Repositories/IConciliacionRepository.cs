@@ -10,7 +10,7 @@ public interface IConciliacionRepository
 
     Task UpdateAsync(Domain.Entities.Conciliacion entity, CancellationToken cancellationToken = default);
 
-    Task<Domain.Entities.Conciliacion?> GetByPeriodAsync(long empresaFiscalId, int ejercicio, int mes, CancellationToken cancellationToken = default);
+    Task<Domain.Entities.Conciliacion?> GetByPeriodAsync(long empresaFiscalId, int ejercicio, int mes, CancellationToken cancellationToken = default, Domain.Enums.CfdiDocumentType tipoDocumento = Domain.Enums.CfdiDocumentType.Cfdi);
 
     Task<IReadOnlyCollection<ConciliacionDetalle>> GetDetailsAsync(long conciliacionId, CancellationToken cancellationToken = default);
 }

@@ -14,7 +14,7 @@ namespace ConciliacionCfdiSAT.Data.Connections
         {
             ArgumentNullException.ThrowIfNull(databaseOptions);
 
-            if (!string.Equals(databaseOptions.ProviderName, SqliteProvider, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(databaseOptions.ProviderName) && !string.Equals(databaseOptions.ProviderName, SqliteProvider, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
@@ -55,6 +55,7 @@ namespace ConciliacionCfdiSAT.Data.Connections
             EnsureColumnExists(connection, "SolicitudesDescarga", "IncluyeRetenciones", "INTEGER NOT NULL DEFAULT 0");
             EnsureColumnExists(connection, "CredencialesSat", "TipoAcceso", "INTEGER NOT NULL DEFAULT 1");
             EnsureColumnExists(connection, "CredencialesSat", "RfcAcceso", "TEXT NOT NULL DEFAULT ''");
+            EnsureColumnExists(connection, "Conciliaciones", "TipoDocumento", "INTEGER NOT NULL DEFAULT 1");
         }
 
         private static void EnsureColumnExists(SqliteConnection connection, string tableName, string columnName, string columnDefinition)

@@ -1,6 +1,7 @@
 using ConciliacionCfdiSAT.Application.Contracts.Repositories;
 using ConciliacionCfdiSAT.Data.Abstractions;
 using ConciliacionCfdiSAT.Domain.Entities;
+using ConciliacionCfdiSAT.Domain.Enums;
 using Dapper;
 
 namespace ConciliacionCfdiSAT.Data.Repositories;
@@ -15,8 +16,8 @@ public sealed class ConciliacionRepository : DapperRepositoryBase, IConciliacion
     public async Task<long> CreateAsync(Conciliacion entity, CancellationToken cancellationToken = default)
     {
         using var connection = await OpenConnectionAsync(cancellationToken);
-        const string sql = @"INSERT INTO Conciliaciones (EmpresaFiscalId, Ejercicio, Mes, Estatus, TotalRegistros, TotalIncidencias, FechaGeneracion, Observaciones, CreatedAt, CreatedBy, UpdatedAt, UpdatedBy)
-VALUES (@EmpresaFiscalId, @Ejercicio, @Mes, @Estatus, @TotalRegistros, @TotalIncidencias, @FechaGeneracion, @Observaciones, @CreatedAt, @CreatedBy, @UpdatedAt, @UpdatedBy);
+        const string sql = @"INSERT INTO Conciliaciones (EmpresaFiscalId, Ejercicio, Mes, TipoDocumento, Estatus, TotalRegistros, TotalIncidencias, FechaGeneracion, Observaciones, CreatedAt, CreatedBy, UpdatedAt, UpdatedBy)
+VALUES (@EmpresaFiscalId, @Ejercicio, @Mes, @TipoDocumento, @Estatus, @TotalRegistros, @TotalIncidencias, @FechaGeneracion, @Observaciones, @CreatedAt, @CreatedBy, @UpdatedAt, @UpdatedBy);
 SELECT last_insert_rowid();";
         return await connection.ExecuteScalarAsync<long>(new CommandDefinition(sql, entity, cancellationToken: cancellationToken));
     }
@@ -44,7 +45,7 @@ WHERE Id = @Id;";
         await connection.ExecuteAsync(new CommandDefinition(sql, entity, cancellationToken: cancellationToken));
     }
 
-    public async Task<Conciliacion?> GetByPeriodAsync(long empresaFiscalId, int ejercicio, int mes, CancellationToken cancellationToken = default)
+    public async Task<Conciliacion?> GetByPeriodAsync(long empresaFiscalId, int ejercicio, int mes, CancellationToken cancellationToken = default, CfdiDocumentType tipoDocumento = CfdiDocumentType.Cfdi)
     {
         using var connection = await OpenConnectionAsync(cancellationToken);
         const string sql = @"SELECT *
@@ -52,9 +53,10 @@ FROM Conciliaciones
 WHERE EmpresaFiscalId = @EmpresaFiscalId
   AND Ejercicio = @Ejercicio
   AND Mes = @Mes
+  AND TipoDocumento = @TipoDocumento
 ORDER BY Id DESC
 LIMIT 1;";
-        return await connection.QuerySingleOrDefaultAsync<Conciliacion>(new CommandDefinition(sql, new { EmpresaFiscalId = empresaFiscalId, Ejercicio = ejercicio, Mes = mes }, cancellationToken: cancellationToken));
+        return await connection.QuerySingleOrDefaultAsync<Conciliacion>(new CommandDefinition(sql, new { EmpresaFiscalId = empresaFiscalId, Ejercicio = ejercicio, Mes = mes, TipoDocumento = tipoDocumento }, cancellationToken: cancellationToken));
     }
 
     public async Task<IReadOnlyCollection<ConciliacionDetalle>> GetDetailsAsync(long conciliacionId, CancellationToken cancellationToken = default)

@@ -13,4 +13,5 @@ public sealed class Conciliacion : AuditableEntity
     public int TotalIncidencias { get; set; }
     public DateTime FechaGeneracion { get; set; }
     public string Observaciones { get; set; }
+    public CfdiDocumentType TipoDocumento { get; set; } = CfdiDocumentType.Cfdi;
 }

@@ -102,7 +102,7 @@ namespace ConciliacionCfdiSAT.Domain.Models
                     new(212821.01m, 283761.32m, 51318.46m, 32.00m), new(283761.33m, 851283.98m, 74019.38m, 34.00m),
                     new(851283.99m, decimal.MaxValue, 266977.08m, 35.00m)
                 },
-                "TBL_ANEXO8_9" or "TBL_ANEXO8_20" or "TBL_ANEXO8_25" => new List<IsrTableEntry> {
+                "TBL_ANEXO8_9" or "TBL_ANEXO8_20" => new List<IsrTableEntry> {
                     new(0.01m, 2533.77m, 0.00m, 1.92m), new(2533.78m, 21505.53m, 48.66m, 6.40m), 
                     new(21505.54m, 37794.06m, 1262.85m, 10.88m), new(37794.07m, 43933.92m, 3035.04m, 16.00m),
                     new(43933.93m, 52600.92m, 4017.42m, 17.92m), new(52600.93m, 106088.49m, 5570.52m, 21.36m),
@@ -110,7 +110,7 @@ namespace ConciliacionCfdiSAT.Domain.Models
                     new(319231.51m, 425641.98m, 76977.69m, 32.00m), new(425641.99m, 1276925.97m, 111029.07m, 34.00m),
                     new(1276925.98m, decimal.MaxValue, 400465.62m, 35.00m)
                 },
-                "TBL_ANEXO8_10" => new List<IsrTableEntry> {
+                "TBL_ANEXO8_10" or "TBL_ANEXO8_25" => new List<IsrTableEntry> {
                     new(0.01m, 3378.36m, 0.00m, 1.92m), new(3378.37m, 28674.04m, 64.88m, 6.40m), 
                     new(28674.05m, 50392.08m, 1683.80m, 10.88m), new(50392.09m, 58578.56m, 4046.72m, 16.00m),
                     new(58578.57m, 70134.56m, 5356.56m, 17.92m), new(70134.57m, 141451.32m, 7427.36m, 21.36m),
@@ -118,7 +118,7 @@ namespace ConciliacionCfdiSAT.Domain.Models
                     new(425642.01m, 567522.64m, 102636.92m, 32.00m), new(567522.65m, 1702567.96m, 148038.76m, 34.00m),
                     new(1702567.97m, decimal.MaxValue, 533954.16m, 35.00m)
                 },
-                "TBL_ANEXO8_11" or "TBL_ANEXO8_21" or "TBL_ANEXO8_26" => new List<IsrTableEntry> {
+                "TBL_ANEXO8_11" => new List<IsrTableEntry> {
                     new(0.01m, 4222.95m, 0.00m, 1.92m), new(4222.96m, 35842.55m, 81.10m, 6.40m), 
                     new(35842.56m, 62990.10m, 2104.75m, 10.88m), new(62990.11m, 73223.20m, 5058.40m, 16.00m),
                     new(73223.21m, 87668.20m, 6695.70m, 17.92m), new(87668.21m, 176814.15m, 9284.20m, 21.36m),
@@ -126,7 +126,7 @@ namespace ConciliacionCfdiSAT.Domain.Models
                     new(532052.51m, 709403.30m, 128296.15m, 32.00m), new(709403.31m, 2128209.95m, 185048.45m, 34.00m),
                     new(2128209.96m, decimal.MaxValue, 667442.70m, 35.00m)
                 },
-                "TBL_ANEXO8_12" => new List<IsrTableEntry> {
+                "TBL_ANEXO8_12" or "TBL_ANEXO8_21" or "TBL_ANEXO8_26" => new List<IsrTableEntry> {
                     new(0.01m, 5067.54m, 0.00m, 1.92m), new(5067.55m, 43011.06m, 97.32m, 6.40m), 
                     new(43011.07m, 75588.12m, 2525.70m, 10.88m), new(75588.13m, 87867.84m, 6070.08m, 16.00m),
                     new(87867.85m, 105201.84m, 8034.84m, 17.92m), new(105201.85m, 212176.98m, 11141.04m, 21.36m),
@@ -174,7 +174,7 @@ namespace ConciliacionCfdiSAT.Domain.Models
                     new(1170515.51m, 1560687.26m, 282251.53m, 32.00m), new(1560687.27m, 4682061.89m, 407106.59m, 34.00m),
                     new(4682061.90m, decimal.MaxValue, 1468373.94m, 35.00m)
                 },
-                "TBL_ANEXO8_18" or "TBL_ANEXO8_29" or "TBL_ANEXO8_31" => new List<IsrTableEntry> {
+                "TBL_ANEXO8_18" or "TBL_ANEXO8_22" or "TBL_ANEXO8_29" or "TBL_ANEXO8_31" => new List<IsrTableEntry> {
                     new(0.01m, 10135.11m, 0m, 1.92m), new(10135.12m, 86022.11m, 194.59m, 6.40m), 
                     new(86022.12m, 151176.19m, 5051.37m, 10.88m), new(151176.20m, 175735.66m, 12140.13m, 16.00m),
                     new(175735.67m, 210403.69m, 16069.64m, 17.92m), new(210403.70m, 424353.97m, 22282.14m, 21.36m),

@@ -2556,6 +2556,7 @@ public sealed class ShellBootstrapper
                                    EmpresaFiscalId,
                                    Ejercicio,
                                    Mes,
+                                   TipoDocumento,
                                    Estatus,
                                    TotalRegistros,
                                    TotalIncidencias,
@@ -2571,6 +2572,7 @@ public sealed class ShellBootstrapper
                                    @EmpresaFiscalId,
                                    @Ejercicio,
                                    @Mes,
+                                   @TipoDocumento,
                                    @Estatus,
                                    @TotalRegistros,
                                    @TotalIncidencias,
@@ -2653,7 +2655,7 @@ public sealed class ShellBootstrapper
         }
 
         public async Task<Conciliacion?> GetByPeriodAsync(long empresaFiscalId, int ejercicio, int mes,
-            CancellationToken cancellationToken = default)
+            CancellationToken cancellationToken = default, CfdiDocumentType tipoDocumento = CfdiDocumentType.Cfdi)
         {
             using var connection = connectionFactory.CreateConnection();
             const string sql = """
@@ -2662,6 +2664,7 @@ public sealed class ShellBootstrapper
                                WHERE EmpresaFiscalId = @EmpresaFiscalId
                                  AND Ejercicio = @Ejercicio
                                  AND Mes = @Mes
+                                 AND TipoDocumento = @TipoDocumento
                                ORDER BY Id DESC;
                                """;
 
@@ -2669,7 +2672,8 @@ public sealed class ShellBootstrapper
             {
                 EmpresaFiscalId = empresaFiscalId,
                 Ejercicio = ejercicio,
-                Mes = mes
+                Mes = mes,
+                TipoDocumento = tipoDocumento
             }, cancellationToken: cancellationToken));
         }
 

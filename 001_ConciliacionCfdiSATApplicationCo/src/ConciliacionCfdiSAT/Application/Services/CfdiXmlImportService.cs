@@ -103,7 +103,14 @@ public sealed class CfdiXmlImportService : ICfdiXmlImportService
                 yield return (file, File.ReadAllBytes(file));
             else if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                using var zip = ZipFile.OpenRead(file);
+                using var zip = TryOpenZip(file);
+                if (zip is null)
+                {
+                    // A damaged archive is counted and then omitted like an unreadable XML.
+                    yield return (file, []);
+                    continue;
+                }
+
                 foreach (var entry in zip.Entries.Where(entry => entry.FullName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)))
                 {
                     using var stream = new MemoryStream();
@@ -112,6 +119,18 @@ public sealed class CfdiXmlImportService : ICfdiXmlImportService
                     yield return (Path.Combine(file, entry.FullName), stream.ToArray());
                 }
             }
+        }
+    }
+
+    private static ZipArchive? TryOpenZip(string file)
+    {
+        try
+        {
+            return ZipFile.OpenRead(file);
+        }
+        catch (InvalidDataException)
+        {
+            return null;
         }
     }
 }

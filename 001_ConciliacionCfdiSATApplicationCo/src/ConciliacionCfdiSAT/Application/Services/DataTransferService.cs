@@ -195,13 +195,14 @@ public sealed class DataTransferService : IDataTransferService
         row["CreatedBy"] = usuario;
         row["UpdatedAt"] = null;
         row["UpdatedBy"] = null;
-        var sql = $"INSERT INTO {table} ({string.Join(", ", row.Keys)}) VALUES ({string.Join(", ", row.Keys.Select(column => "@" + column))}); SELECT last_insert_rowid();";
+        var columns = row.Keys.Intersect(connection.Query<string>($"SELECT name FROM pragma_table_info('{table}');", transaction: transaction)).ToArray();
+        var sql = $"INSERT INTO {table} ({string.Join(", ", columns)}) VALUES ({string.Join(", ", columns.Select(column => "@" + column))}); SELECT last_insert_rowid();";
         return connection.ExecuteScalarAsync<long>(sql, row, transaction);
     }
 
     private static Task UpdateAsync(SqliteConnection connection, SqliteTransaction transaction, string table, long id, Dictionary<string, object?> row, string usuario)
     {
-        var columns = row.Keys.Where(column => column is not ("Id" or "EmpresaFiscalId" or "CreatedAt" or "CreatedBy")).ToArray();
+        var columns = row.Keys.Where(column => column is not ("Id" or "EmpresaFiscalId" or "CreatedAt" or "CreatedBy")).Intersect(connection.Query<string>($"SELECT name FROM pragma_table_info('{table}');", transaction: transaction)).ToArray();
         row["Id"] = id;
         row["UpdatedAt"] = DateTime.Now;
         row["UpdatedBy"] = usuario;

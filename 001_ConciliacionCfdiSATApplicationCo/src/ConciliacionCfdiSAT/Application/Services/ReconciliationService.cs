@@ -49,6 +49,7 @@ public sealed class ReconciliationService : IReconciliationService
             EmpresaFiscalId = empresaFiscalId,
             Ejercicio = ejercicio,
             Mes = mes,
+            TipoDocumento = tipoDocumento,
             Estatus = ReconciliationStatus.Finalizada,
             TotalRegistros = metadata.Select(item => item.UUID.ToUpperInvariant()).Union(xmls.Select(item => item.UUID.ToUpperInvariant())).Count(),
             TotalIncidencias = incidences.Count,
@@ -79,7 +80,7 @@ public sealed class ReconciliationService : IReconciliationService
 
     public async Task<ConciliacionResultDto> GetLatestAsync(long empresaFiscalId, int ejercicio, int mes, CancellationToken cancellationToken = default, CfdiDocumentType tipoDocumento = CfdiDocumentType.Cfdi)
     {
-        var conciliacion = await _conciliacionRepository.GetByPeriodAsync(empresaFiscalId, ejercicio, mes, cancellationToken);
+        var conciliacion = await _conciliacionRepository.GetByPeriodAsync(empresaFiscalId, ejercicio, mes, cancellationToken, tipoDocumento);
         if (conciliacion is null)
             return null!;
 

@@ -147,7 +147,11 @@ internal sealed class SatDescargaMasivaClient : IDisposable
     {
         using var archive = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read);
         return archive.Entries.Where(entry => entry.Name.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
-            .Select(entry => new StreamReader(entry.Open(), Encoding.UTF8).ReadToEnd()).ToArray();
+            .Select(entry =>
+            {
+                using var reader = new StreamReader(entry.Open(), Encoding.UTF8);
+                return reader.ReadToEnd();
+            }).ToArray();
     }
 
     public void Dispose()
