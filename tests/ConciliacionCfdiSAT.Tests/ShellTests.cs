@@ -61,6 +61,11 @@ public sealed class ShellTests : IDisposable
         await WaitUntilAsync(() => dashboard.Rfc == "XAXX010101ABC");
         Assert.Equal("Comercializadora de Prueba SA de CV", dashboard.EmpresaActiva);
         Assert.Contains("XAXX010101ABC", shell.CompanySummary);
+
+        // Deselecting one month of the whole year keeps the other eleven.
+        dashboard.AvailableMonths.Single(month => month.Value == 0).IsSelected = true;
+        dashboard.AvailableMonths.Single(month => month.Value == 3).IsSelected = false;
+        Assert.Equal(11, dashboard.AvailableMonths.Count(month => month.Value != 0 && month.IsSelected));
     }
 
     [Fact]
@@ -112,6 +117,12 @@ public sealed class ShellTests : IDisposable
         reports.LoadReportCommand.Execute(null);
         await WaitUntilAsync(() => reports.Rows.Count == 1);
         Assert.Equal(1160m, reports.Rows[0].Total);
+        // Exporting after choosing another period exports that period, not the report loaded before.
+        reports.Mes = 4;
+        reports.ExportExcelCommand.Execute(null);
+        await WaitUntilAsync(() => reports.LastFilePath.Length > 0);
+        using (var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={_folder.PathFor("config", "app.db")}"))
+            Assert.Contains("\"Registros\":0", connection.ExecuteScalar<string>("SELECT ParametrosJson FROM ExportacionesExcel"));
 
         var bitacora = Module<BitacoraModuleViewModel>(shell, "Bitacora");
         bitacora.RefreshCommand.Execute(null);

@@ -269,6 +269,11 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
                 Environment.UserName);
 
             await LoadAsync();
+            if (!IsSuccessMessage)
+            {
+                return;
+            }
+
             SetFeedback($"Se reclasificaron {affected} CFDI al periodo {EjercicioAplicacion}-{MesAplicacion:00}.", true);
             StatusLabel = "Reclasificado";
         }
@@ -307,6 +312,11 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
                 Environment.UserName);
 
             await LoadAsync();
+            if (!IsSuccessMessage)
+            {
+                return;
+            }
+
             SetFeedback($"Se removio la reclasificacion de {affected} CFDI.", true);
             StatusLabel = "Sin reclasificacion";
         }

@@ -424,8 +424,11 @@ public sealed class ConfigurationModuleViewModel : ModuleViewModelBase
             var companies = _configurationService.GetCompaniesAsync().GetAwaiter().GetResult();
             ApplyCompanies(companies, _sessionState.EmpresaFiscalId);
         }
-        catch
+        catch (Exception ex)
         {
+            IsNewCompanyMode = _sessionState.EmpresaFiscalId <= 0;
+            SetFeedback($"No fue posible cargar las empresas fiscales: {ex.Message}", false);
+            StatusLabel = "Error";
         }
     }
 
@@ -536,7 +539,16 @@ public sealed class ConfigurationModuleViewModel : ModuleViewModelBase
         }
 
         var layout = CompanyDirectoryLayout.CreateDefault(normalizedRfc);
-        layout.EnsureCreated();
+        try
+        {
+            layout.EnsureCreated();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            SetFeedback($"No fue posible crear la estructura de carpetas: {ex.Message}", false);
+            StatusLabel = "Error";
+            return;
+        }
 
         RutaXml = layout.XmlDirectory;
         RutaZip = layout.ZipDirectory;

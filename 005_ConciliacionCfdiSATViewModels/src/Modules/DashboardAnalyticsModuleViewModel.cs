@@ -25,6 +25,7 @@ public sealed class DashboardAnalyticsModuleViewModel : ModuleViewModelBase
     private string _ivaPorPagarDisplay = "$0.00";
     private string _ivaPorPagarCaption = "Sin datos del periodo";
     private string _ivaPorPagarBrush = "#FF0F172A";
+    private bool _refreshPending;
 
     public DashboardAnalyticsModuleViewModel(
         IDashboardAnalyticsService dashboardAnalyticsService,
@@ -120,7 +121,10 @@ public sealed class DashboardAnalyticsModuleViewModel : ModuleViewModelBase
     private async void SessionStateOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (IsBusy)
+        {
+            _refreshPending = true;
             return;
+        }
 
         if (e.PropertyName is nameof(ApplicationSessionState.FiscalYear)
             or nameof(ApplicationSessionState.DashboardSelectedMonths)
@@ -168,6 +172,12 @@ public sealed class DashboardAnalyticsModuleViewModel : ModuleViewModelBase
         finally
         {
             IsBusy = false;
+        }
+
+        if (_refreshPending)
+        {
+            _refreshPending = false;
+            await ExecuteRefreshAsync(_, cancellationToken);
         }
     }
 

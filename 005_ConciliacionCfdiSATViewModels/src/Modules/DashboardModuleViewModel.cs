@@ -252,7 +252,9 @@ public sealed class DashboardModuleViewModel : ModuleViewModelBase
             return;
         }
 
+        _isSynchronizingMonthSelection = true;
         SynchronizeAllMonthsOption(selectedMonths);
+        _isSynchronizingMonthSelection = false;
         UpdateSelectedMonthsDescription();
     }
 

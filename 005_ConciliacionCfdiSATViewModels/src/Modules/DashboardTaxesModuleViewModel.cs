@@ -22,6 +22,7 @@ public sealed class DashboardTaxesModuleViewModel : ModuleViewModelBase
     private bool _isTasaFijaEnabled;
     private DashboardTaxesResultDto _result = new();
     private bool _isTablaIsrEnabled = true;
+    private int _calculationVersion;
 
     // ── Constructor ──────────────────────────────────────────────────────
 
@@ -150,6 +151,7 @@ public sealed class DashboardTaxesModuleViewModel : ModuleViewModelBase
             return;
         }
 
+        var version = ++_calculationVersion;
         try
         {
             IsBusy = true;
@@ -172,6 +174,11 @@ public sealed class DashboardTaxesModuleViewModel : ModuleViewModelBase
                 rows,
                 fixedRate);
 
+            if (version != _calculationVersion)
+            {
+                return;
+            }
+
             Result = calcResult;
             SetFeedback("Calculo finalizado exitosamente.", true);
             StatusLabel = "Calculado";
@@ -183,7 +190,10 @@ public sealed class DashboardTaxesModuleViewModel : ModuleViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            if (version == _calculationVersion)
+            {
+                IsBusy = false;
+            }
         }
     }
 

@@ -419,7 +419,7 @@ public sealed class DeclarationsModuleViewModel : ModuleViewModelBase
         TotalIvaFavor = Declarations.Where(item => item.IvaEsFavor).Sum(item => item.IvaMonto);
         TotalIvaCargo = Declarations.Where(item => !item.IvaEsFavor).Sum(item => item.IvaMonto);
         TotalIsrPagar = Declarations.Sum(item => item.IsrPagar);
-        TotalCompensado = Declarations.Sum(item => item.TotalCompensacionIsr + item.TotalCompensacionIva);
+        TotalCompensado = Declarations.Sum(item => item.Source.Compensaciones.Sum(compensacion => compensacion.ImporteAplicado));
     }
 
     private List<string> ValidateForm()

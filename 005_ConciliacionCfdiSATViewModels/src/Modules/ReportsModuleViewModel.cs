@@ -68,7 +68,10 @@ public sealed class ReportsModuleViewModel : ModuleViewModelBase
         {
             if (SetProperty(ref _selectedReportType, value))
             {
+                _currentReport = null;
                 OnPropertyChanged(nameof(IsExpenseGroupReport));
+                OnPropertyChanged(nameof(IsMonthlySummaryReport));
+                OnPropertyChanged(nameof(IsAggregateReport));
             }
         }
     }
@@ -76,13 +79,25 @@ public sealed class ReportsModuleViewModel : ModuleViewModelBase
     public int Ejercicio
     {
         get => _ejercicio;
-        set => SetProperty(ref _ejercicio, value);
+        set
+        {
+            if (SetProperty(ref _ejercicio, value))
+            {
+                _currentReport = null;
+            }
+        }
     }
 
     public int Mes
     {
         get => _mes;
-        set => SetProperty(ref _mes, value);
+        set
+        {
+            if (SetProperty(ref _mes, value))
+            {
+                _currentReport = null;
+            }
+        }
     }
     /// <summary>Ruta del ultimo archivo Excel generado en la sesion.</summary>
     public string LastFilePath { get => _lastFilePath; private set => SetProperty(ref _lastFilePath, value); }

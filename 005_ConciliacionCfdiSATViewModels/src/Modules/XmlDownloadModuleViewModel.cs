@@ -218,6 +218,9 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
             TotalPaquetes = result.TotalPaquetes;
             TotalXmlRegistrados = result.TotalXmlRegistrados;
 
+            SetProgress("Actualizando lista de solicitudes...", 95, false);
+            await RefreshAsync();
+
             var cleanFeedback = BuildDownloadFeedback(result);
             var isSatDownloadError =
                 result.EstatusSolicitud == SatRequestStatus.Rechazada ||
@@ -226,9 +229,6 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
                 cleanFeedback,
                 !isSatDownloadError);
             StatusLabel = result.IsMock ? "Mock funcional" : "Descarga SAT";
-
-            SetProgress("Actualizando lista de solicitudes...", 95, false);
-            await RefreshAsync();
         }
         catch (Exception ex)
         {
@@ -369,7 +369,7 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
             FechaInicial = FechaInicial.Date,
             FechaFinal = FechaFinal.Date,
             RfcFiltro = string.IsNullOrWhiteSpace(RfcFiltro) ? null : RfcFiltro.Trim().ToUpperInvariant(),
-            IncludeRetenciones = false
+            IncludeRetenciones = IncludeRetenciones
         };
     }
 

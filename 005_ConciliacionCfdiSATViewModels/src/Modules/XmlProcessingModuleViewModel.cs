@@ -111,11 +111,11 @@ public sealed class XmlProcessingModuleViewModel : ModuleViewModelBase
             TotalProcesados = result.TotalProcesados;
             TotalConError = result.TotalConError;
 
-            SetFeedback(result.Message, result.TotalConError == 0);
-            StatusLabel = result.TotalConError == 0 ? "Procesado" : "Con incidencias";
-
             // Recarga la lista con resultados actualizados
             await RefreshAsync();
+
+            SetFeedback(result.Message, result.TotalConError == 0);
+            StatusLabel = result.TotalConError == 0 ? "Procesado" : "Con incidencias";
         }
         catch (Exception ex)
         {

@@ -45,7 +45,7 @@ public sealed class ShellBootstrapper
             FiscalMonth = appOptions.ActivePeriod.FiscalMonth,
             DashboardSelectedMonths = ResolveDashboardMonths(appOptions.ActivePeriod.FiscalMonth),
             SatEnvironment = appOptions.Sat.Environment,
-            DatabaseSummary = ExtractDatabaseSummary(appOptions.Database.ConnectionString)
+            DatabaseSummary = ExtractDatabaseSummary(appOptions.Database.ProviderName, appOptions.Database.ConnectionString)
         };
         sessionState.RefreshDerivedProperties();
 
@@ -339,14 +339,15 @@ public sealed class ShellBootstrapper
         Directory.CreateDirectory(storage.LogsDirectory);
     }
 
-    private static string ExtractDatabaseSummary(string connectionString)
+    private static string ExtractDatabaseSummary(string providerName, string connectionString)
     {
         if (string.IsNullOrWhiteSpace(connectionString))
         {
             return "Base de datos no configurada";
         }
 
-        if (connectionString.Contains("Data Source=", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(providerName, "Microsoft.Data.SqlClient", StringComparison.OrdinalIgnoreCase)
+            && connectionString.Contains("Data Source=", StringComparison.OrdinalIgnoreCase))
         {
             var dataSourceMarker = "Data Source=";
             var start = connectionString.IndexOf(dataSourceMarker, StringComparison.OrdinalIgnoreCase) +
