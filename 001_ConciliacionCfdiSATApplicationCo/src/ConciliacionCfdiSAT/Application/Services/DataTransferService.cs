@@ -195,19 +195,23 @@ public sealed class DataTransferService : IDataTransferService
         row["CreatedBy"] = usuario;
         row["UpdatedAt"] = null;
         row["UpdatedBy"] = null;
-        var columns = row.Keys.Intersect(connection.Query<string>($"SELECT name FROM pragma_table_info('{table}');", transaction: transaction)).ToArray();
+        var columns = row.Keys.Intersect(TableColumns(connection, transaction, table)).ToArray();
         var sql = $"INSERT INTO {table} ({string.Join(", ", columns)}) VALUES ({string.Join(", ", columns.Select(column => "@" + column))}); SELECT last_insert_rowid();";
         return connection.ExecuteScalarAsync<long>(sql, row, transaction);
     }
 
     private static Task UpdateAsync(SqliteConnection connection, SqliteTransaction transaction, string table, long id, Dictionary<string, object?> row, string usuario)
     {
-        var columns = row.Keys.Where(column => column is not ("Id" or "EmpresaFiscalId" or "CreatedAt" or "CreatedBy")).Intersect(connection.Query<string>($"SELECT name FROM pragma_table_info('{table}');", transaction: transaction)).ToArray();
+        var columns = row.Keys.Where(column => column is not ("Id" or "EmpresaFiscalId" or "CreatedAt" or "CreatedBy")).Intersect(TableColumns(connection, transaction, table)).ToArray();
         row["Id"] = id;
         row["UpdatedAt"] = DateTime.Now;
         row["UpdatedBy"] = usuario;
         return connection.ExecuteAsync($"UPDATE {table} SET {string.Join(", ", columns.Select(column => $"{column} = @{column}"))} WHERE Id = @Id;", row, transaction);
     }
+
+    /// <summary>The table's own columns: only these are taken from a package's rows.</summary>
+    private static IEnumerable<string> TableColumns(SqliteConnection connection, SqliteTransaction transaction, string table)
+        => connection.Query<string>($"SELECT name FROM pragma_table_info('{table}');", transaction: transaction);
 
     private static object? Value(JsonElement value) => value.ValueKind switch
     {

@@ -114,8 +114,8 @@ public sealed class XmlProcessingService : IXmlProcessingService
             throw new FileNotFoundException("El archivo XML no existe en la ruta registrada.", entity.RutaXml);
 
         var doc = XDocument.Load(entity.RutaXml, LoadOptions.PreserveWhitespace);
-        XNamespace cfdi = doc.Root?.Name.Namespace ?? "http://www.sat.gob.mx/cfd/4";
         var root = doc.Root ?? throw new InvalidOperationException("El XML no contiene nodo principal.");
+        var cfdi = root.Name.Namespace;
         var descriptor = XmlDocumentInspector.Inspect(doc, entity.RutaXml);
 
         ApplyDescriptor(entity, descriptor);
