@@ -8,7 +8,7 @@ public sealed class BooleanToBrushConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        if (value is bool result && result)
+        if (value is true)
         {
             return new SolidColorBrush(Color.FromRgb(236, 253, 245));
         }

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ConciliacionCfdiSAT.UI.Infrastructure;
 using ConciliacionCfdiSAT.ViewModels.Modules;
 
 namespace ConciliacionCfdiSAT.UI.Views;
