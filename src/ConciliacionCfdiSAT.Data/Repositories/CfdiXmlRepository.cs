@@ -58,8 +58,7 @@ WHERE Id = @Id;";
     {
         using var connection = await OpenConnectionAsync(cancellationToken);
         const string sql = "SELECT * FROM CfdiXml WHERE UPPER(UUID) = UPPER(@UUID) LIMIT 1;";
-        var parameters = new { UUID = uuid };
-        return await connection.QuerySingleOrDefaultAsync<CfdiXml>(new CommandDefinition(sql, parameters, cancellationToken: cancellationToken));
+        return await connection.QuerySingleOrDefaultAsync<CfdiXml>(new CommandDefinition(sql, new { UUID = uuid }, cancellationToken: cancellationToken));
     }
 
     public async Task<IReadOnlyCollection<CfdiXml>> GetPendingProcessingAsync(CancellationToken cancellationToken = default, CfdiDocumentType? tipoDocumento = null)
