@@ -221,8 +221,7 @@ public sealed class XmlProcessingService : IXmlProcessingService
 
         foreach (var conceptoEntry in conceptos)
         {
-            var conceptoId = await _cfdiConceptoRepository.CreateAsync(conceptoEntry.Concepto, cancellationToken);
-            conceptoEntry.Concepto.Id = conceptoId;
+            conceptoEntry.Concepto.Id = await _cfdiConceptoRepository.CreateAsync(conceptoEntry.Concepto, cancellationToken);
 
             foreach (var impuesto in conceptoEntry.Impuestos)
             {
