@@ -81,20 +81,20 @@ public sealed class MockSatXmlDownloadService : ISatXmlDownloadService
         var clave = ClavesProdServ[record.UUID[0] % ClavesProdServ.Length];
         return $"""
 <?xml version="1.0" encoding="utf-8"?>
-<cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="MOCK" Folio="{record.UUID[..8]}" Fecha="{D(record.FechaEmision)}" SubTotal="{N(subtotal)}" Moneda="MXN" Total="{N(record.Total)}" TipoDeComprobante="{(record.EfectoComprobante == "E" ? "E" : "I")}" Exportacion="01" MetodoPago="PUE" FormaPago="03" LugarExpedicion="06000">
-  <cfdi:Emisor Rfc="{E(record.RFCEmisor)}" Nombre="{E(record.NombreEmisor)}" RegimenFiscal="601"/>
-  <cfdi:Receptor Rfc="{E(record.RFCReceptor)}" Nombre="{E(record.NombreReceptor)}" DomicilioFiscalReceptor="06000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
+<cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="4.0" Serie="MOCK" Folio="{record.UUID[..8]}" Fecha="{Timestamp(record.FechaEmision)}" SubTotal="{Amount(subtotal)}" Moneda="MXN" Total="{Amount(record.Total)}" TipoDeComprobante="{(record.EfectoComprobante == "E" ? "E" : "I")}" Exportacion="01" MetodoPago="PUE" FormaPago="03" LugarExpedicion="06000">
+  <cfdi:Emisor Rfc="{Escape(record.RFCEmisor)}" Nombre="{Escape(record.NombreEmisor)}" RegimenFiscal="601"/>
+  <cfdi:Receptor Rfc="{Escape(record.RFCReceptor)}" Nombre="{Escape(record.NombreReceptor)}" DomicilioFiscalReceptor="06000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
   <cfdi:Conceptos>
-    <cfdi:Concepto ClaveProdServ="{clave}" Cantidad="1" ClaveUnidad="E48" Unidad="Servicio" Descripcion="Servicio simulado {clave}" ValorUnitario="{N(subtotal)}" Importe="{N(subtotal)}" ObjetoImp="02">
+    <cfdi:Concepto ClaveProdServ="{clave}" Cantidad="1" ClaveUnidad="E48" Unidad="Servicio" Descripcion="Servicio simulado {clave}" ValorUnitario="{Amount(subtotal)}" Importe="{Amount(subtotal)}" ObjetoImp="02">
       <cfdi:Impuestos>
-        <cfdi:Traslados><cfdi:Traslado Base="{N(subtotal)}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{N(iva)}"/></cfdi:Traslados>
-        <cfdi:Retenciones><cfdi:Retencion Base="{N(subtotal)}" Impuesto="001" TipoFactor="Tasa" TasaOCuota="0.100000" Importe="{N(isr)}"/></cfdi:Retenciones>
+        <cfdi:Traslados><cfdi:Traslado Base="{Amount(subtotal)}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{Amount(iva)}"/></cfdi:Traslados>
+        <cfdi:Retenciones><cfdi:Retencion Base="{Amount(subtotal)}" Impuesto="001" TipoFactor="Tasa" TasaOCuota="0.100000" Importe="{Amount(isr)}"/></cfdi:Retenciones>
       </cfdi:Impuestos>
     </cfdi:Concepto>
   </cfdi:Conceptos>
-  <cfdi:Impuestos TotalImpuestosTrasladados="{N(iva)}" TotalImpuestosRetenidos="{N(isr)}">
-    <cfdi:Retenciones><cfdi:Retencion Impuesto="001" Importe="{N(isr)}"/></cfdi:Retenciones>
-    <cfdi:Traslados><cfdi:Traslado Base="{N(subtotal)}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{N(iva)}"/></cfdi:Traslados>
+  <cfdi:Impuestos TotalImpuestosTrasladados="{Amount(iva)}" TotalImpuestosRetenidos="{Amount(isr)}">
+    <cfdi:Retenciones><cfdi:Retencion Impuesto="001" Importe="{Amount(isr)}"/></cfdi:Retenciones>
+    <cfdi:Traslados><cfdi:Traslado Base="{Amount(subtotal)}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{Amount(iva)}"/></cfdi:Traslados>
   </cfdi:Impuestos>
   <cfdi:Complemento>
     {Timbre(record)}
@@ -108,12 +108,12 @@ public sealed class MockSatXmlDownloadService : ISatXmlDownloadService
         var retenido = Math.Round(record.Total * 0.10m, 2);
         return $"""
 <?xml version="1.0" encoding="utf-8"?>
-<retenciones:Retenciones xmlns:retenciones="http://www.sat.gob.mx/esquemas/retencionpago/2" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="2.0" FolioInt="{record.UUID[..8]}" FechaExp="{D(record.FechaEmision)}" LugarExpRetenc="06000" CveRetenc="16">
-  <retenciones:Emisor RfcE="{E(record.RFCEmisor)}" NomDenRazSocE="{E(record.NombreEmisor)}" RegimenFiscalE="601"/>
-  <retenciones:Receptor NacionalidadR="Nacional"><retenciones:Nacional RfcR="{E(record.RFCReceptor)}" NomDenRazSocR="{E(record.NombreReceptor)}" DomicilioFiscalR="06000"/></retenciones:Receptor>
+<retenciones:Retenciones xmlns:retenciones="http://www.sat.gob.mx/esquemas/retencionpago/2" xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="2.0" FolioInt="{record.UUID[..8]}" FechaExp="{Timestamp(record.FechaEmision)}" LugarExpRetenc="06000" CveRetenc="16">
+  <retenciones:Emisor RfcE="{Escape(record.RFCEmisor)}" NomDenRazSocE="{Escape(record.NombreEmisor)}" RegimenFiscalE="601"/>
+  <retenciones:Receptor NacionalidadR="Nacional"><retenciones:Nacional RfcR="{Escape(record.RFCReceptor)}" NomDenRazSocR="{Escape(record.NombreReceptor)}" DomicilioFiscalR="06000"/></retenciones:Receptor>
   <retenciones:Periodo MesIni="{record.FechaEmision.Month:00}" MesFin="{record.FechaEmision.Month:00}" Ejercicio="{record.FechaEmision.Year}"/>
-  <retenciones:Totales MontoTotOperacion="{N(record.Total)}" MontoTotGrav="{N(record.Total)}" MontoTotExent="0.00" MontoTotRet="{N(retenido)}">
-    <retenciones:ImpRetenidos BaseRet="{N(record.Total)}" ImpuestoRet="001" MontoRet="{N(retenido)}" TipoPagoRet="01"/>
+  <retenciones:Totales MontoTotOperacion="{Amount(record.Total)}" MontoTotGrav="{Amount(record.Total)}" MontoTotExent="0.00" MontoTotRet="{Amount(retenido)}">
+    <retenciones:ImpRetenidos BaseRet="{Amount(record.Total)}" ImpuestoRet="001" MontoRet="{Amount(retenido)}" TipoPagoRet="01"/>
   </retenciones:Totales>
   <retenciones:Complemento>
     {Timbre(record)}
@@ -123,11 +123,11 @@ public sealed class MockSatXmlDownloadService : ISatXmlDownloadService
     }
 
     private static string Timbre(SatMetadataRecordDto record) =>
-        $"""<tfd:TimbreFiscalDigital Version="1.1" UUID="{record.UUID.ToUpperInvariant()}" FechaTimbrado="{D(record.FechaCertificacion ?? record.FechaEmision)}" RfcProvCertif="{E(record.PacCertifico ?? "SAT970701NN3")}" SelloCFD="MOCK" NoCertificadoSAT="00001000000000000000" SelloSAT="MOCK"/>""";
+        $"""<tfd:TimbreFiscalDigital Version="1.1" UUID="{record.UUID.ToUpperInvariant()}" FechaTimbrado="{Timestamp(record.FechaCertificacion ?? record.FechaEmision)}" RfcProvCertif="{Escape(record.PacCertifico ?? "SAT970701NN3")}" SelloCFD="MOCK" NoCertificadoSAT="00001000000000000000" SelloSAT="MOCK"/>""";
 
-    private static string N(decimal value) => value.ToString("0.00", CultureInfo.InvariantCulture);
+    private static string Amount(decimal value) => value.ToString("0.00", CultureInfo.InvariantCulture);
 
-    private static string D(DateTime value) => value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+    private static string Timestamp(DateTime value) => value.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
-    private static string E(string? value) => SecurityElement.Escape(value ?? string.Empty);
+    private static string Escape(string? value) => SecurityElement.Escape(value ?? string.Empty);
 }
