@@ -369,9 +369,6 @@ public sealed class XmlProcessingService : IXmlProcessingService
     private static decimal AttributeDecimal(XElement element, string attributeName, decimal defaultValue = 0m) =>
         decimal.TryParse(AttributeValue(element, attributeName), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : defaultValue;
 
-    private static DateTime? AttributeDateTime(XElement element, string attributeName) =>
-        DateTime.TryParse(AttributeValue(element, attributeName), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var value) ? value : null;
-
     private static XElement? ElementByLocalName(XElement parent, string localName) =>
         parent.Elements().FirstOrDefault(node => node.Name.LocalName.Equals(localName, StringComparison.OrdinalIgnoreCase));
 
