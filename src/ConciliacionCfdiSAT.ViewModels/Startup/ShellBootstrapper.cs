@@ -23,8 +23,8 @@ public sealed class ShellBootstrapper
 {
     public ShellViewModel Build(string configurationPath)
     {
-        var configurationService = new ConfigurationFileHelper();
-        var appOptions = configurationService.Load(configurationPath, CreateDefaultOptions);
+        var configurationFile = new ConfigurationFileHelper();
+        var appOptions = configurationFile.Load(configurationPath, CreateDefaultOptions);
 
         EnsureDirectories(appOptions.Storage);
 
@@ -70,7 +70,7 @@ public sealed class ShellBootstrapper
         var exportacionRepository = new DataRepositories.ExportacionExcelRepository(connectionFactory);
         var cfdiReclasificacionRepository = new DataRepositories.CfdiReclasificacionContableRepository(connectionFactory);
 
-        var configurationDataService = new ConfigurationService(empresaRepository, configuracionRepository);
+        var configurationService = new ConfigurationService(empresaRepository, configuracionRepository);
         var credentialSatService = new CredentialSatService(credencialSatRepository);
         var catalogSeedService = new CatalogSeedService(tipoIncidenciaRepository);
         var licenseManagementService = new LicenseManagementService(appOptions.License);
@@ -86,7 +86,7 @@ public sealed class ShellBootstrapper
             ? new RealSatMetadataService(credencialSatRepository, CredentialProtector.Unprotect, appOptions.Sat)
             : new MockSatMetadataService();
 
-        ISatXmlDownloadService xmlDownloadService = useRealSat
+        ISatXmlDownloadService satXmlDownloadService = useRealSat
             ? new RealSatXmlDownloadService(credencialSatRepository, CredentialProtector.Unprotect, appOptions.Sat)
             : new MockSatXmlDownloadService();
 
@@ -105,8 +105,8 @@ public sealed class ShellBootstrapper
             errorSistemaRepository,
             processLogService);
 
-        var xmlDownloadDataService = new XmlDownloadService(
-            xmlDownloadService,
+        var xmlDownloadService = new XmlDownloadService(
+            satXmlDownloadService,
             cfdiMetadataRepository,
             solicitudRepository,
             paqueteRepository,
@@ -128,7 +128,7 @@ public sealed class ShellBootstrapper
             processLogService);
         var cfdiPdfGenerationService = new CfdiPdfGenerationService(
             cfdiXmlRepository,
-            configurationDataService,
+            configurationService,
             processLogService);
         var reconciliationService = new ReconciliationService(
             cfdiMetadataRepository,
@@ -141,7 +141,7 @@ public sealed class ShellBootstrapper
             cfdiXmlRepository,
             processLogService);
         var declaracionPresentadaService = new DeclaracionPresentadaService(
-            configurationDataService,
+            configurationService,
             processLogService);
         var dashboardService = new DashboardService(
             cfdiMetadataRepository,
@@ -205,7 +205,7 @@ public sealed class ShellBootstrapper
                     Activa = empresa.Activa
                 };
 
-                configuracionDto = configurationDataService.GetCurrentAsync().GetAwaiter().GetResult();
+                configuracionDto = configurationService.GetCurrentAsync().GetAwaiter().GetResult();
                 if (configuracionDto is not null)
                 {
                     sessionState.FiscalYear = configuracionDto.EjercicioActivo;
@@ -225,7 +225,7 @@ public sealed class ShellBootstrapper
             sessionState.DatabaseSummary += " / Sin conexion";
         }
 
-        var configurationModule = new ConfigurationModuleViewModel(configurationDataService, dataTransferService,
+        var configurationModule = new ConfigurationModuleViewModel(configurationService, dataTransferService,
             sessionState, empresaDto, configuracionDto);
         var satCredentialsModule = new SatCredentialsModuleViewModel(credentialSatService, satAuthenticationService,
             sessionState, CredentialProtector.Protect, credencialDto);
@@ -244,16 +244,16 @@ public sealed class ShellBootstrapper
         var declarationsModule = new DeclarationsModuleViewModel(declaracionPresentadaService, sessionState);
         _ = new MetadataDownloadModuleViewModel(
             metadataDownloadService,
-            configurationDataService,
+            configurationService,
             sessionState,
             Path.Combine(appOptions.Storage.LogsDirectory, "SatMetadata"),
             appOptions.Sat.MaxMetadataRangeDays);
         var retentionsModule = new RetentionModuleViewModel(
             metadataDownloadService,
-            xmlDownloadDataService,
+            xmlDownloadService,
             xmlProcessingService,
             retentionReconciliationService,
-            configurationDataService,
+            configurationService,
             sessionState,
             appOptions.Storage.LogsDirectory,
             appOptions.Storage.ZipDirectory,
@@ -261,8 +261,8 @@ public sealed class ShellBootstrapper
             appOptions.Sat.MaxMetadataRangeDays,
             appOptions.Sat.MaxXmlRangeDays);
         _ = new XmlDownloadModuleViewModel(
-            xmlDownloadDataService,
-            configurationDataService,
+            xmlDownloadService,
+            configurationService,
             cfdiXmlImportService,
             cfdiPdfGenerationService,
             sessionState,
@@ -276,10 +276,10 @@ public sealed class ShellBootstrapper
         var cfdiWorkspace = new CfdiWorkspaceViewModel(
             new CfdiOperationsModuleViewModel(
                 metadataDownloadService,
-                xmlDownloadDataService,
+                xmlDownloadService,
                 xmlProcessingService,
                 reconciliationService,
-                configurationDataService,
+                configurationService,
                 sessionState,
                 Path.Combine(appOptions.Storage.LogsDirectory, "SatMetadata"),
                 appOptions.Storage.ZipDirectory,
@@ -296,7 +296,7 @@ public sealed class ShellBootstrapper
             reportService,
             excelExportService,
             satProductCatalogService,
-            configurationDataService,
+            configurationService,
             sessionState,
             appOptions.Storage.ExcelDirectory);
         var bitacoraModule = new BitacoraModuleViewModel(processLogService);
