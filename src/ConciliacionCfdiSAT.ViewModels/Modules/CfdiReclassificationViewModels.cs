@@ -63,7 +63,7 @@ public sealed class CfdiReclassificationItemViewModel : ObservableObject
 
 public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
 {
-    private readonly ICfdiReclassificationService _service;
+    private readonly ICfdiReclassificationService _reclassificationService;
     private readonly ApplicationSessionState _sessionState;
     private ReclassificationSourceOptionViewModel _selectedSource = null!;
     private int _ejercicioConsulta;
@@ -74,14 +74,14 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
     private string _motivo = string.Empty;
 
     public CfdiReclassificationModuleViewModel(
-        ICfdiReclassificationService service,
+        ICfdiReclassificationService reclassificationService,
         ApplicationSessionState sessionState)
         : base(
             "Reclasificacion contable",
             "Permite mover CFDI a un periodo contable aplicado sin alterar la fecha SAT.",
             "Listo")
     {
-        _service = service;
+        _reclassificationService = reclassificationService;
         _sessionState = sessionState;
 
         _ejercicioConsulta = sessionState.FiscalYear > 0 ? sessionState.FiscalYear : DateTime.Today.Year;
@@ -200,7 +200,7 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
         try
         {
             IsBusy = true;
-            var rows = await _service.GetCandidatesAsync(
+            var rows = await _reclassificationService.GetCandidatesAsync(
                 _sessionState.EmpresaFiscalId,
                 EjercicioConsulta,
                 MesConsulta,
@@ -260,7 +260,7 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
         try
         {
             IsBusy = true;
-            var affected = await _service.ApplyAsync(
+            var affected = await _reclassificationService.ApplyAsync(
                 _sessionState.EmpresaFiscalId,
                 cfdiIds,
                 EjercicioAplicacion,
@@ -306,7 +306,7 @@ public sealed class CfdiReclassificationModuleViewModel : ModuleViewModelBase
         try
         {
             IsBusy = true;
-            var affected = await _service.RemoveAsync(
+            var affected = await _reclassificationService.RemoveAsync(
                 _sessionState.EmpresaFiscalId,
                 cfdiIds,
                 Environment.UserName);

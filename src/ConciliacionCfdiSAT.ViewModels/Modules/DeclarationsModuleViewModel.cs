@@ -58,7 +58,7 @@ public sealed class DeclaracionPresentadaItemViewModel
 
 public sealed class DeclarationsModuleViewModel : ModuleViewModelBase
 {
-    private readonly Application.Contracts.Services.IDeclaracionPresentadaService _service;
+    private readonly Application.Contracts.Services.IDeclaracionPresentadaService _declaracionPresentadaService;
     private readonly ApplicationSessionState _sessionState;
 
     private DeclaracionPresentadaItemViewModel? _selectedDeclaration;
@@ -89,11 +89,11 @@ public sealed class DeclarationsModuleViewModel : ModuleViewModelBase
     private decimal _totalCompensado;
 
     public DeclarationsModuleViewModel(
-        Application.Contracts.Services.IDeclaracionPresentadaService service,
+        Application.Contracts.Services.IDeclaracionPresentadaService declaracionPresentadaService,
         ApplicationSessionState sessionState)
         : base("Hojas de trabajo", "Declaraciones presentadas y aplicaciones de compensacion capturadas por el contador.", "Listo")
     {
-        _service = service;
+        _declaracionPresentadaService = declaracionPresentadaService;
         _sessionState = sessionState;
 
         _fechaPresentacion = DateTime.Today;
@@ -207,7 +207,7 @@ public sealed class DeclarationsModuleViewModel : ModuleViewModelBase
         {
             IsBusy = true;
             StatusLabel = "Cargando";
-            var items = await _service.GetByEmpresaFiscalIdAsync(_sessionState.EmpresaFiscalId);
+            var items = await _declaracionPresentadaService.GetByEmpresaFiscalIdAsync(_sessionState.EmpresaFiscalId);
             Declarations.Clear();
 
             foreach (var item in items)
@@ -265,7 +265,7 @@ public sealed class DeclarationsModuleViewModel : ModuleViewModelBase
                 Compensaciones = CompensationItems.Select(item => item.Source).ToArray()
             };
 
-            var saved = await _service.SaveAsync(dto, Environment.UserName);
+            var saved = await _declaracionPresentadaService.SaveAsync(dto, Environment.UserName);
             await LoadAsync();
             SelectedDeclaration = Declarations.FirstOrDefault(item => item.Id == saved.Id);
             SetFeedback($"Declaracion {saved.FolioDeclaracion} guardada correctamente.", true);
@@ -295,7 +295,7 @@ public sealed class DeclarationsModuleViewModel : ModuleViewModelBase
         {
             IsBusy = true;
             StatusLabel = "Eliminando";
-            await _service.DeleteAsync(_sessionState.EmpresaFiscalId, _editingId, Environment.UserName);
+            await _declaracionPresentadaService.DeleteAsync(_sessionState.EmpresaFiscalId, _editingId, Environment.UserName);
             PrepareNew();
             await LoadAsync();
             SetFeedback("Declaracion eliminada correctamente.", true);
