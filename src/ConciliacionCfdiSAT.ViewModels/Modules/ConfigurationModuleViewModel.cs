@@ -42,19 +42,11 @@ public sealed class ConfigurationModuleViewModel : ModuleViewModelBase
             "Registro de empresa fiscal, rutas operativas y ambiente SAT.",
             "Listo para editar")
     {
-        _rfc = string.Empty;
-        _razonSocial = string.Empty;
-        _nombreCorto = string.Empty;
-        _rutaXml = string.Empty;
-        _rutaZip = string.Empty;
-        _rutaExcel = string.Empty;
-        _rutaLogs = string.Empty;
         _rutaBaseEmpresa = string.Empty;
         _rutaFiel = string.Empty;
         _rutaAcuses = string.Empty;
         _rutaPdfs = string.Empty;
         _rutaPapelesTrabajo = string.Empty;
-        _ambienteSat = "Mock";
         _isNewCompanyMode = true;
         Empresas = new ObservableCollection<EmpresaFiscalDto>();
         _configurationService = configurationService;

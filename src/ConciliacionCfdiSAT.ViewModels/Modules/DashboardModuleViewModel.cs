@@ -25,7 +25,6 @@ public sealed class DashboardModuleViewModel : ModuleViewModelBase
         _dashboardService = dashboardService;
         _sessionState = sessionState;
 
-        LoadPeriods();
         _selectedYear = sessionState.FiscalYear > 0 ? sessionState.FiscalYear : DateTime.Today.Year;
         AvailableMonths = BuildMonths();
         foreach (var month in AvailableMonths)
@@ -201,10 +200,6 @@ public sealed class DashboardModuleViewModel : ModuleViewModelBase
 
         items.Add(new PeriodOptionViewModel(AllMonthsValue, "Todo el ejercicio", "Todo"));
         return items;
-    }
-
-    private void LoadPeriods()
-    {
     }
 
     private void OnMonthOptionPropertyChanged(object? sender, PropertyChangedEventArgs e)

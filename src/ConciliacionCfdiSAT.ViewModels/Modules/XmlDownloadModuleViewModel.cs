@@ -221,12 +221,11 @@ public sealed class XmlDownloadModuleViewModel : ModuleViewModelBase
             SetProgress("Actualizando lista de solicitudes...", 95, false);
             await RefreshAsync();
 
-            var cleanFeedback = BuildDownloadFeedback(result);
             var isSatDownloadError =
                 result.EstatusSolicitud == SatRequestStatus.Rechazada ||
                 result.EstatusSolicitud == SatRequestStatus.Error;
             SetFeedback(
-                cleanFeedback,
+                BuildDownloadFeedback(result),
                 !isSatDownloadError);
             StatusLabel = result.IsMock ? "Mock funcional" : "Descarga SAT";
         }
