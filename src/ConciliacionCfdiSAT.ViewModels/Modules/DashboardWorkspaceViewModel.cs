@@ -27,7 +27,7 @@ public sealed class DashboardWorkspaceViewModel : WorkspaceModuleViewModelBase
     public DashboardAnalyticsModuleViewModel AnalyticsModule { get; }
     public DashboardTaxesModuleViewModel TaxesModule { get; }
 
-    protected override void OnSelectedTabChanged(WorkspaceTabItemViewModel selectedTab)
+    protected override void OnSelectedTabChanged(WorkspaceTabItemViewModel? selectedTab)
     {
         if (selectedTab is null)
         {
