@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using ConciliacionCfdiSAT.Application.Contracts.Services;
 using ConciliacionCfdiSAT.Domain.Dtos;
+using ConciliacionCfdiSAT.Domain.Enums;
 using ConciliacionCfdiSAT.ViewModels.Base;
 using ConciliacionCfdiSAT.ViewModels.Startup;
 
@@ -76,8 +77,8 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
 
         SourceOptions = new ObservableCollection<MetadataSourceOptionViewModel>
         {
-            new(ConciliacionCfdiSAT.Domain.Enums.CfdiSourceType.Emitido, "Emitidos"),
-            new(ConciliacionCfdiSAT.Domain.Enums.CfdiSourceType.Recibido, "Recibidos")
+            new(CfdiSourceType.Emitido, "Emitidos"),
+            new(CfdiSourceType.Recibido, "Recibidos")
         };
         _selectedSource = SourceOptions[0];
 
@@ -263,7 +264,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             TotalXmlRegistrados = xmlResult.TotalXmlRegistrados;
             await LoadXmlRequestsAsync();
 
-            if (xmlResult.EstatusSolicitud is ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Error or ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Rechazada)
+            if (xmlResult.EstatusSolicitud is SatRequestStatus.Error or SatRequestStatus.Rechazada)
             {
                 SetFeedback(BuildFullFlowStoppedAtXmlMessage(metadataResult, xmlResult), false);
                 StatusLabel = "Con incidencias";
@@ -278,10 +279,10 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             }
 
             SetProgress("3/4 Procesando XML CFDI...", 65, true);
-            var pendingBefore = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+            var pendingBefore = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, CfdiDocumentType.Cfdi);
             var progress = new Progress<string>(message => SetProgress(message, 70));
-            var processingResult = await _xmlProcessingService.ProcessPendingAsync(Environment.UserName, progress, CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
-            var pending = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+            var processingResult = await _xmlProcessingService.ProcessPendingAsync(Environment.UserName, progress, CancellationToken.None, CfdiDocumentType.Cfdi);
+            var pending = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, CfdiDocumentType.Cfdi);
             TotalProcesados = processingResult.TotalProcesados;
             TotalConError = processingResult.TotalConError;
             ReplaceProcessingResults(pending.Count > 0 ? pending : pendingBefore);
@@ -303,7 +304,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
                 $"Conciliacion CFDI unificada {FechaInicial:MM/yyyy}",
                 Environment.UserName,
                 CancellationToken.None,
-                ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+                CfdiDocumentType.Cfdi);
 
             TotalIncidencias = reconciliationResult.TotalIncidencias;
             ReplaceReconciliationResults(reconciliationResult.Detalles);
@@ -399,7 +400,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             SetProgress("XML integrados.", 100, false);
             SetFeedback(
                 BuildDownloadFeedback(result),
-                result.EstatusSolicitud is not (ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Error or ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Rechazada));
+                result.EstatusSolicitud is not (SatRequestStatus.Error or SatRequestStatus.Rechazada));
             StatusLabel = result.IsMock ? "Mock funcional" : "XML CFDI";
         }
         catch (Exception ex)
@@ -426,10 +427,10 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             IsBusy = true;
             StatusLabel = "Procesando XML";
             SetProgress("Procesando XML pendientes...");
-            var pendingBefore = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+            var pendingBefore = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, CfdiDocumentType.Cfdi);
             var progress = new Progress<string>(message => SetProgress(message));
-            var result = await _xmlProcessingService.ProcessPendingAsync(Environment.UserName, progress, CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
-            var pending = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+            var result = await _xmlProcessingService.ProcessPendingAsync(Environment.UserName, progress, CancellationToken.None, CfdiDocumentType.Cfdi);
+            var pending = await _xmlProcessingService.GetPendingAsync(CancellationToken.None, CfdiDocumentType.Cfdi);
             TotalProcesados = result.TotalProcesados;
             TotalConError = result.TotalConError;
             ReplaceProcessingResults(pending.Count > 0 ? pending : pendingBefore);
@@ -476,7 +477,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
                 $"Conciliacion CFDI unificada {FechaInicial:MM/yyyy}",
                 Environment.UserName,
                 CancellationToken.None,
-                ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+                CfdiDocumentType.Cfdi);
 
             TotalIncidencias = result.TotalIncidencias;
             ReplaceReconciliationResults(result.Detalles);
@@ -539,7 +540,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             FechaInicial = FechaInicial.Date,
             FechaFinal = FechaFinal.Date,
             RfcFiltro = string.IsNullOrWhiteSpace(RfcFiltro) ? null : RfcFiltro.Trim().ToUpperInvariant(),
-            TipoDocumento = ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi,
+            TipoDocumento = CfdiDocumentType.Cfdi,
             IncludeRetenciones = false
         };
     }
@@ -555,14 +556,14 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             FechaInicial = FechaInicial.Date,
             FechaFinal = FechaFinal.Date,
             RfcFiltro = string.IsNullOrWhiteSpace(RfcFiltro) ? null : RfcFiltro.Trim().ToUpperInvariant(),
-            TipoDocumento = ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi,
+            TipoDocumento = CfdiDocumentType.Cfdi,
             IncludeRetenciones = false
         };
     }
 
     private async Task LoadXmlRequestsAsync()
     {
-        var requests = await _xmlDownloadService.GetRequestsAsync(_sessionState.EmpresaFiscalId, FechaInicial, FechaFinal, SelectedSource.Value, CancellationToken.None, ConciliacionCfdiSAT.Domain.Enums.CfdiDocumentType.Cfdi);
+        var requests = await _xmlDownloadService.GetRequestsAsync(_sessionState.EmpresaFiscalId, FechaInicial, FechaFinal, SelectedSource.Value, CancellationToken.None, CfdiDocumentType.Cfdi);
         XmlResults.Clear();
         foreach (var request in requests)
         {
@@ -687,7 +688,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
 
     private static string BuildDownloadFeedback(XmlDownloadExecutionResultDto result)
     {
-        if (result.EstatusSolicitud is ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Error or ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Rechazada)
+        if (result.EstatusSolicitud is SatRequestStatus.Error or SatRequestStatus.Rechazada)
         {
             return "No fue posible completar la descarga XML porque SAT no esta respondiendo correctamente en este momento.";
         }
@@ -697,7 +698,7 @@ public sealed class CfdiOperationsModuleViewModel : ModuleViewModelBase
             return "Descarga XML completada correctamente.";
         }
 
-        if (result.EstatusSolicitud is ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.Aceptada or ConciliacionCfdiSAT.Domain.Enums.SatRequestStatus.EnProceso)
+        if (result.EstatusSolicitud is SatRequestStatus.Aceptada or SatRequestStatus.EnProceso)
         {
             return "La solicitud XML se envio correctamente. SAT aun no devuelve paquetes para ese rango.";
         }
