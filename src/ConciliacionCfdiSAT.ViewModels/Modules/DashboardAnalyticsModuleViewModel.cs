@@ -134,10 +134,10 @@ public sealed class DashboardAnalyticsModuleViewModel : ModuleViewModelBase
         }
     }
 
-    private async Task ExecuteRefreshAsync(object? _)
-        => await ExecuteRefreshAsync(_, CancellationToken.None);
+    private async Task ExecuteRefreshAsync(object? parameter)
+        => await ExecuteRefreshAsync(parameter, CancellationToken.None);
 
-    private async Task ExecuteRefreshAsync(object? _, CancellationToken cancellationToken)
+    private async Task ExecuteRefreshAsync(object? parameter, CancellationToken cancellationToken)
     {
         if (_sessionState.EmpresaFiscalId <= 0)
         {
@@ -177,7 +177,7 @@ public sealed class DashboardAnalyticsModuleViewModel : ModuleViewModelBase
         if (_refreshPending)
         {
             _refreshPending = false;
-            await ExecuteRefreshAsync(_, cancellationToken);
+            await ExecuteRefreshAsync(parameter, cancellationToken);
         }
     }
 
