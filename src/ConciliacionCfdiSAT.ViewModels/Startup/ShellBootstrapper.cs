@@ -322,7 +322,7 @@ public sealed class ShellBootstrapper
             DashboardModule = dashboardWorkspace
         });
 
-        dashboardModule.RefreshAsync();
+        _ = dashboardModule.RefreshAsync();
         return shell;
     }
 
